@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private async void InstallUpdate_Click(object sender, RoutedEventArgs e)
+    private async void OnInstallUpdate(object sender, RoutedEventArgs e)
     {
         if (_updateAction || _updates is null)
             return;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task SyncGuardAsync()
+    private async Task SyncOfflineGuardAsync()
     {
         if (_layoutCheck || _isolatedStop is not null || _closing || _disposed || _portableRestarting)
             return;

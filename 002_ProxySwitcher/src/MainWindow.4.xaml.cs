@@ -265,7 +265,7 @@ public partial class MainWindow
         // Deferral applies only to an update that is ready and not already being handed off.
         if (_updateAction || _closing || _disposed
             || _updates is not IPortableUpdateMonitor monitor
-            || monitor.Observation.Status != UpdateStatus.Ready
+            || monitor.Observation.Status != UpdateStatus.ReadyToInstall
             || (Application.Current as App)?.PortableUpdateHandoffPending == true)
             return;
         _updateNotice = "Обновление сохранено. Оно установится при следующем запуске, в том числе при автозапуске Windows. Сейчас можно продолжить работу.";
@@ -282,7 +282,7 @@ public partial class MainWindow
         await CancelAndWaitAutoConnectAsync();
         if (_updateAction
             || !await monitor.RestoreReadyAsync(CancellationToken.None)
-            || monitor.Observation.Status != UpdateStatus.Ready
+            || monitor.Observation.Status != UpdateStatus.ReadyToInstall
             || !ConfirmPortableUpdateLeave()
             || !await EnsureReadyToApplyUpdateAsync())
             return;

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             return;
         // Unsaved edits are saved first so the binding links the rules the user sees. If the save
         // fails, the binding is not made.
-        if (_rulesDirty && !SaveRuleInputs(showStatusMessage: false))
+        if (_rulesDirty && !SaveRuleInputs(allowEmpty: false))
             return;
 
         try
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
 
     private void OnConnectionRouteChanged(object sender, SelectionChangedEventArgs e)
     {
-        RefreshConnections(pageRefresh: true);
+        RefreshConnections(force: true);
     }
 
     /// <summary>
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
             {
                 // The result of the save is not checked here, and the status message below
                 // replaces the one the save shows.
-                SaveRuleInputs(showStatusMessage: true);
+                SaveRuleInputs(allowEmpty: true);
                 StatusText.Text = $"Программа «{normalized}» добавлена в правила и сохранена.";
             }
             else
@@ -396,7 +396,7 @@ public partial class MainWindow : Window
 
             if (autoSave && _profiles is not null)
             {
-                SaveRuleInputs(showStatusMessage: true);
+                SaveRuleInputs(allowEmpty: true);
                 StatusText.Text = $"Сайт «{normalized}» добавлен в правила и сохранён.";
             }
             else

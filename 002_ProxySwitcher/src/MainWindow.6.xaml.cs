@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using ProxySwitcher.Core;
-using ProxySwitcher.Interop;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Net.Http;
@@ -350,7 +349,7 @@ public partial class MainWindow : Window
             }
             else if (_portableUserAutoStart is not null)
             {
-                PortableUserAutoStartState state = await Task.Run(enabled ? _portableUserAutoStart.Enable : _portableUserAutoStart.Disable);
+                PortableUserAutoStartState state = await Task.Run<PortableUserAutoStartState>(enabled ? _portableUserAutoStart.Enable : _portableUserAutoStart.Disable);
                 // The message depends on whether the reported state matches the request.
                 result = new AutoStartChangeResult(!state.RefreshRequired, enabled == state.Enabled, enabled == state.Enabled ? (enabled ? "Автозапуск вашего пользователя включён." : "Автозапуск вашего пользователя выключен.") : (enabled ? "Не удалось включить автозапуск вашего пользователя." : "Не удалось выключить автозапуск вашего пользователя."), state.RefreshRequired, null);
                 ShowPortableAutoStartState(state);
@@ -750,6 +749,6 @@ public partial class MainWindow : Window
 
     private void OnAddSelectedDomainToRules(object sender, RoutedEventArgs e)
     {
-        if (ConnectionsGrid.SelectedItem is LiveRow row) ApplyConnectionRowToProxyRules(row, exactDomainOnly: true);
+        if (ConnectionsGrid.SelectedItem is LiveRow row) ApplyConnectionRowToProxyRules(row, preferDomainOnly: true);
     }
 }

@@ -14,7 +14,6 @@ namespace ProxySwitcher;
 
 public partial class MainWindow : Window
 {
-    private Button? _laterUpdateButton;
 
     public MainWindow() : this(false, null, null)
     {
@@ -37,7 +36,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ApplyConnectionRowToProxyRules(LiveRow row, bool preferDomainOnly)
+    private void ApplyConnectionRowToProxyRules(LiveRow row, bool preferDomainOnly = false)
     {
         // Rules are editable only while the profile is not in use.
         if (!CanEditProfile())
@@ -53,20 +52,20 @@ public partial class MainWindow : Window
         // ever added.
         if (!preferDomainOnly && row.Process.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !IsBrowserProcessName(row.Process))
         {
-            TryAppendApplicationRule(row.Process, focusAppsPage: true);
+            TryAppendApplicationRule(row.Process, autoSave: true);
             return;
         }
 
         // IP literals are rejected here because only names can be domain rules.
         if (host.Length > 0 && !IPAddress.TryParse(host, out _))
         {
-            TryAppendDomainRule(host, focusAppsPage: true);
+            TryAppendDomainRule(host, autoSave: true);
             return;
         }
 
         if (!preferDomainOnly && row.Process.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
-            TryAppendApplicationRule(row.Process, focusAppsPage: true);
+            TryAppendApplicationRule(row.Process, autoSave: true);
             return;
         }
 

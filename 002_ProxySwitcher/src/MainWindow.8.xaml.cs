@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Appends rule lines after the existing text, dropping its trailing whitespace.</summary>
-    internal static string AppendRuleLines(string existing, string[] additions)
+    internal static string AppendLines(string existing, string[] additions)
     {
         // With no additions the existing text is returned untouched, trailing whitespace included.
         if (additions.Length == 0) return existing;
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
     private bool? LoadSavedSuppressIpv6DnsPreference()
         => (_preferences ??= new UiPreferencesStore()).LoadSavedSuppressIpv6Dns();
 
-    private void ContinueCurrent_Click(object sender, RoutedEventArgs e)
+    private void OnContinueWithCurrentVersion(object sender, RoutedEventArgs e)
     {
         // Returns when nothing is held, an update is running or a handoff is pending. Without an
         // App instance, no handoff counts as pending.

@@ -83,7 +83,7 @@ public partial class MainWindow
 
     // Download verification + user-space replacement are pre-exit steps; the
     // live engine remains untouched until the UI transition is approved.
-    private async Task StagePortableUpdateAsync(IPortableUpdateMonitor monitor)
+    private async Task InstallPortableUpdateAsync(IPortableUpdateMonitor monitor)
     {
         var replacementRoot = PortableUpdateRoot();
         if (replacementRoot is null || _updateAction)

@@ -356,7 +356,7 @@ public partial class MainWindow
     private bool TryPersistLibraryAutoSave()
     {
         if (_profiles is null || _rule is null) return false;
-        if (!TryReadRuleInputs(out var settings, includeValue: true)) return false;
+        if (!TryReadRuleInputs(out var settings, allowEmpty: true)) return false;
         var name = RuleNameInput.Text.Trim();
         // A blank name keeps the rule set's current name.
         if (name.Length == 0) name = _rule.Name;

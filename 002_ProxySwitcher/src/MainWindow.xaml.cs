@@ -23,15 +23,15 @@ public partial class MainWindow
     private bool _loadingRoutingMode;
     private ProxySwitcher.Core.StartupPreferencesStore _startupPreferences;
     private ProxySwitcher.Core.AutoConnectCoordinator _autoConnect;
-    private readonly ProxySwitcher.Core.AutoConnectLaunchGate _autoConnectLaunch;
+    private readonly ProxySwitcher.Core.AutoConnectLaunchGate _autoConnectLaunch = new();
     private Task _autoConnectTask;
     private bool _loadingStartup;
     private bool _autoConnectOptIn;
     private bool _autoConnectInitialized;
     private bool _autoConnectBegan;
     private ProxySwitcher.Core.AppLifetimePortableEngineBroker _observedBroker;
-    private readonly Dictionary<string, ProcessLibraryCard> _processLibraryCards;
-    private readonly List<(string, StackPanel, List<Border>)> _processLibraryGroups;
+    private readonly Dictionary<string, ProcessLibraryCard> _processLibraryCards = new();
+    private readonly List<(string, StackPanel, List<Border>)> _processLibraryGroups = new();
     private ProxySwitcher.Core.WindowCloseBehavior _closeBehavior;
     private bool _explicitExit;
     private bool _closeChoicePending;
@@ -43,16 +43,16 @@ public partial class MainWindow
     private ProxySwitcher.Core.CountryInfo _clientCountry;
     private bool _geoStartupRequested;
     private bool _geoInProgress;
-    private readonly CancellationTokenSource _geoCancellation;
+    private readonly CancellationTokenSource _geoCancellation = new();
     private ProxySwitcher.Core.ProfileStore _profiles;
     private ProxySwitcher.Core.ProxyProfile _profile;
     private bool _loadingProfile;
     private bool _dirty;
     private TrayIcon _trayIcon;
-    private readonly DispatcherTimer _connectionTimer;
-    private readonly Queue<string> _history;
+    private readonly DispatcherTimer _connectionTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly Queue<string> _history = new();
     private Func<MessageBoxResult> _isolatedProfileConfirmation;
-    private readonly DispatcherTimer _heroAnimTimer;
+    private readonly DispatcherTimer _heroAnimTimer = new() { Interval = TimeSpan.FromMilliseconds(33) };
     private double _heroPhase;
     private Point? _routeStartPoint;
     private Point? _routeControlPoint;
@@ -63,7 +63,7 @@ public partial class MainWindow
     private bool _loadingTheme;
     private string _libraryCategory;
     private ProxySwitcher.Core.UiPreferencesStore _preferences;
-    private readonly HashSet<string> _guardedPresetsDraft;
+    private readonly HashSet<string> _guardedPresetsDraft = new();
     private bool _portableRestarting;
     private bool _loadingProtocol;
     private bool _passwordRevealed;
@@ -96,8 +96,8 @@ public partial class MainWindow
     private string _telegramPath;
     private Action<TelegramRuleEditor> _isolatedTelegramEditor;
     private const int TrafficHistoryCapacity = 60;
-    private readonly double[] _dlRateHistory;
-    private readonly double[] _ulRateHistory;
+    private readonly double[] _dlRateHistory = new double[TrafficHistoryCapacity];
+    private readonly double[] _ulRateHistory = new double[TrafficHistoryCapacity];
     private long _lastObservedDownloadBytes;
     private long _lastObservedUploadBytes;
     private long _lastObservedTicks;
@@ -135,7 +135,7 @@ public partial class MainWindow
     private bool _disposed;
     private bool _stopping;
     private int _statusVersion;
-    private readonly SemaphoreSlim _stopGate;
+    private readonly SemaphoreSlim _stopGate = new(1, 1);
 
     [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
     private static extern bool SetForegroundWindowNative(nint hWnd);
