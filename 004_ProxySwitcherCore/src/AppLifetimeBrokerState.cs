@@ -1,0 +1,12 @@
+namespace ProxySwitcher.Core;
+
+public enum AppLifetimeBrokerState
+{
+    Idle,
+    Launching,
+    ElevationDeclined,
+    Connecting,
+    Ready,
+    Failed,
+    Exited,
+}

@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed record AutoStartChangeResult(bool StateKnown, bool Success, string Message, bool RefreshRequired, bool? AutoStartEnabled);

@@ -1,0 +1,6 @@
+namespace ProxySwitcher.Core;
+
+public interface INetworkAvailability
+{
+    bool IsAvailable { get; }
+}

@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed record LegacyCleanupResult(LegacyInstallationStatus Status, bool SystemRestartRequired);

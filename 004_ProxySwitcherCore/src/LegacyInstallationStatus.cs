@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed record LegacyInstallationStatus(bool IsPresent, string Message);

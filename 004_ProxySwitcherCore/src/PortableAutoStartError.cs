@@ -1,0 +1,8 @@
+namespace ProxySwitcher.Core;
+
+public enum PortableAutoStartError
+{
+    None,
+    ReadFailed,
+    WriteFailed,
+}

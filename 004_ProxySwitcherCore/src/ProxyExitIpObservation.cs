@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed record ProxyExitIpObservation(ProxyExitIpStatus Status, string? Address);

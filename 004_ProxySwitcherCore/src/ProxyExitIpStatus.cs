@@ -1,0 +1,9 @@
+namespace ProxySwitcher.Core;
+
+public enum ProxyExitIpStatus
+{
+    NotDetermined,
+    Determining,
+    Determined,
+    Failed,
+}

@@ -1,0 +1,10 @@
+namespace ProxySwitcher.Core;
+
+public enum QueuedUpdateKind
+{
+    None,
+    Ready,
+    Expired,
+    Corrupt,
+    ConfirmationFailed,
+}

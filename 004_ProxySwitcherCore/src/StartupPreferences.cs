@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed record StartupPreferences(bool Valid, bool AutoConnectAfterLogon);

@@ -1,0 +1,6 @@
+namespace ProxySwitcher.Core;
+
+public sealed class StartupUpdateClaim
+{
+    public StartupUpdateAttempt? Attempt { get; init; }
+}

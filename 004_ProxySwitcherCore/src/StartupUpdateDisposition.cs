@@ -1,0 +1,7 @@
+namespace ProxySwitcher.Core;
+
+public enum StartupUpdateDisposition
+{
+    Complete,
+    RequiresExplicitRetry,
+}

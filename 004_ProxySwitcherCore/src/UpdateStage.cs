@@ -1,0 +1,9 @@
+namespace ProxySwitcher.Core;
+
+public enum UpdateStage
+{
+    None,
+    Downloading,
+    Verifying,
+    ReadyToInstall,
+}

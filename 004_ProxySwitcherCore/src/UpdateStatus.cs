@@ -1,0 +1,9 @@
+namespace ProxySwitcher.Core;
+
+public enum UpdateStatus
+{
+    Idle,
+    Available,
+    ReadyToInstall,
+    Failed,
+}

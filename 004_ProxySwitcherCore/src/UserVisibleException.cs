@@ -1,0 +1,3 @@
+namespace ProxySwitcher.Core;
+
+public sealed class UserVisibleException(string message) : Exception(message);

@@ -1,0 +1,8 @@
+namespace ProxySwitcher.Core;
+
+public enum WindowCloseBehavior
+{
+    Ask,
+    AlwaysClose,
+    AlwaysMinimize,
+}

@@ -1,0 +1,7 @@
+namespace ProxySwitcher.Core;
+
+public enum ZipPreparationStage
+{
+    Hashing,
+    Completed,
+}
