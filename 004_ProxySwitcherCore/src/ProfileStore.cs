@@ -428,7 +428,11 @@ public sealed class ProfileStore
         return true;
     }
 
-    private void DeletePassword(Guid profileId) => File.Delete(PasswordPath(profileId));
+    private void DeletePassword(Guid profileId)
+    {
+        // File.Delete ignores a missing file but not a missing folder.
+        if (Directory.Exists(PasswordsFolder)) File.Delete(PasswordPath(profileId));
+    }
 
     // Ties each blob to its profile, so a password file copied to another profile does not open.
     private static byte[] Entropy(Guid profileId) => Encoding.UTF8.GetBytes("ProxySwitcher.Password." + profileId.ToString("N"));
