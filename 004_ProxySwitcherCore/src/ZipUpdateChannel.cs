@@ -1,6 +1,9 @@
 namespace ProxySwitcher.Core;
 
+/// <summary>The portable (zip) channel shares the regular channel's configuration file and key.</summary>
 public static class ZipUpdateChannel
 {
-    public static UpdateConfiguration CreateConfiguration() => throw new NotImplementedException();
+    public static UpdateConfiguration CreateConfiguration() => UpdateChannel.CreateConfiguration();
+
+    public static UpdateConfiguration CreateConfiguration(string directory) => UpdateChannel.CreateConfiguration(directory);
 }
