@@ -52,8 +52,9 @@ public static class ReleaseChangelog
             lock (Gate) _remote = entries;
             return true;
         }
-        catch (Exception e) when (e is InvalidDataException or UpdateFailureException or ArgumentException)
+        catch (Exception)
         {
+            // The window awaits this without a handler; release notes are optional, so any failure is just "no notes".
             return false;
         }
     }
