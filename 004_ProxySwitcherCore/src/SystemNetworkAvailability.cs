@@ -1,6 +1,9 @@
+using System.Net.NetworkInformation;
+
 namespace ProxySwitcher.Core;
 
+/// <summary>Whether any network interface is up, as the operating system reports it.</summary>
 public sealed class SystemNetworkAvailability : INetworkAvailability
 {
-    public bool IsAvailable => throw new NotImplementedException();
+    public bool IsAvailable => NetworkInterface.GetIsNetworkAvailable();
 }

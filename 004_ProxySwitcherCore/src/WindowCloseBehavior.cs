@@ -1,5 +1,6 @@
 namespace ProxySwitcher.Core;
 
+/// <summary>What closing the window does; the order matches the CloseBehaviorInput items.</summary>
 public enum WindowCloseBehavior
 {
     Ask,
