@@ -51,11 +51,8 @@ public sealed class AutoConnectCoordinator : IDisposable
     private async Task RunAsync(bool optedIn, Func<CancellationToken, Task> waitUntilReady)
     {
         CancellationToken token = _cancellation.Token;
-        if (!optedIn)
-        {
-            Report("Автоподключение выключено.");
-            return;
-        }
+        // Opted out: no run and no report, so the window's own text (e.g. an unreadable setting) stays.
+        if (!optedIn) return;
         try
         {
             Report("Автоподключение: ожидание готовности приложения…");

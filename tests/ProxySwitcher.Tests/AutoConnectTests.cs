@@ -52,7 +52,7 @@ public class AutoConnectTests
             await coordinator.RunStartupAsync(c.OptedIn, _ => Task.CompletedTask);
 
             Assert.True(connected.Count == (c.Connects ? 1 : 0), c.Name);
-            Assert.True(steps.Count > 0, c.Name);
+            Assert.True(steps.Count > 0 == c.OptedIn, c.Name);
             if (c.Name == "password not remembered") Assert.Contains("Пароль профиля «Work» не сохранён", steps[^1]);
             if (!c.Connects) continue;
             SavedConnectionSnapshot s = connected[0];
