@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
@@ -66,6 +67,8 @@ public sealed class SessionController : IAsyncDisposable
     /// <summary>The address the proxy's far side shows to the internet.</summary>
     public ProxyExitIpObservation ExitIp { get { lock (_gate) return _exitIp; } }
     public ConnectionMonitor Connections { get; } = new();
+    /// <summary>The own engine process's id while there is one (tests watch it go).</summary>
+    internal int? EngineProcessId { get { lock (_gate) return _engine?.Id; } }
 
     /// <summary>The exit-IP (and check) address: <c>PROXYSWITCHER_EXIT_IP_URL</c> over the built-in default.</summary>
     internal static string ExitIpUrl => Environment.GetEnvironmentVariable("PROXYSWITCHER_EXIT_IP_URL") is { Length: > 0 } url ? url : DefaultExitIpUrl;
@@ -432,12 +435,31 @@ public sealed class SessionController : IAsyncDisposable
             },
             ConnectTimeout = TimeSpan.FromSeconds(10),
         };
+        // HttpClient speaks TLS to an https:// proxy itself; SOCKS inside TLS needs the TLS layer
+        // under it, on the connection to the proxy.
+        if (endpoint.TlsToProxy && endpoint.Protocol is ProxyProtocol.Socks4 or ProxyProtocol.Socks5)
+            handler.ConnectCallback = async (context, ct) =>
+            {
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                try
+                {
+                    await socket.ConnectAsync(context.DnsEndPoint, ct);
+                    var tls = new SslStream(new NetworkStream(socket, ownsSocket: true));
+                    await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = endpoint.Host }, ct);
+                    return tls;
+                }
+                catch
+                {
+                    socket.Dispose();
+                    throw;
+                }
+            };
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
         try
         {
             using var response = await http.GetAsync(ExitIpUrl, cancellationToken);
             var reason = "HTTP " + (int)response.StatusCode;
-            if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+            if (IsLoginRefusal(response.StatusCode))
                 return new(ProbeOutcome.LoginRefused, null, reason);
             if (!response.IsSuccessStatusCode)
                 return new(ProbeOutcome.TargetFailed, null, reason);
@@ -449,8 +471,8 @@ public sealed class SessionController : IAsyncDisposable
         catch (HttpRequestException error)
         {
             var inner = error.InnerException?.Message ?? error.Message;
-            if (error.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
-                return new(ProbeOutcome.LoginRefused, null, "HTTP 407");
+            if (error.StatusCode is { } status && IsLoginRefusal(status))
+                return new(ProbeOutcome.LoginRefused, null, "HTTP " + (int)status);
             if (error.HttpRequestError == HttpRequestError.SecureConnectionError || error.InnerException is AuthenticationException)
                 return new(ProbeOutcome.TlsFailed, null, inner);
             if (error.HttpRequestError == HttpRequestError.ProxyTunnelError)
@@ -463,6 +485,11 @@ public sealed class SessionController : IAsyncDisposable
             return new(ProbeOutcome.Unreachable, null, "нет ответа за 20 секунд");
         }
     }
+
+    // 407 asks for the proxy login; some proxies (tinyproxy) answer a wrong one with 401. The
+    // exit-IP address itself never asks for a login, so either is the proxy's refusal.
+    private static bool IsLoginRefusal(HttpStatusCode status) =>
+        status is HttpStatusCode.ProxyAuthenticationRequired or HttpStatusCode.Unauthorized;
 
     private void SetExitIp(ProxyExitIpObservation observation)
     {
