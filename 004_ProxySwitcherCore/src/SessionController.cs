@@ -268,8 +268,7 @@ public sealed class SessionController : IAsyncDisposable
     {
         // The configuration holds the proxy password, so it lives in the session's own folder and
         // goes when the session ends.
-        var directory = Path.Combine(Path.GetTempPath(), "ProxySwitcher", "session-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(directory);
+        var directory = Directory.CreateTempSubdirectory("ProxySwitcher-session-").FullName;
         var file = Path.Combine(directory, "config.json");
         File.WriteAllText(file, configuration);
         lock (_gate) _configDirectory = directory;
