@@ -121,8 +121,9 @@ public sealed class SessionController : IAsyncDisposable
         {
             if (_broker is not null)
             {
-                await _broker.StartEngineAsync(configuration, cancellationToken);
+                // Marked first, so a start that fails half way still gets the broker's stop.
                 lock (_gate) _brokerEngine = true;
+                await _broker.StartEngineAsync(configuration, cancellationToken);
             }
             else
                 StartOwnEngine(configuration);
