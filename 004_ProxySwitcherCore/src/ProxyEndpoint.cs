@@ -19,7 +19,7 @@ public sealed record ProxyEndpoint(string Host, int Port, ProxyProtocol Protocol
             var scheme = Protocol switch
             {
                 ProxyProtocol.Https => "https",
-                ProxyProtocol.Http => "http",
+                ProxyProtocol.Http => UseTls ? "https" : "http",
                 ProxyProtocol.Socks5 => "socks5",
                 _ => "socks4",
             };
@@ -27,8 +27,8 @@ public sealed record ProxyEndpoint(string Host, int Port, ProxyProtocol Protocol
         }
     }
 
-    /// <summary>Whether the way to the proxy itself is wrapped in TLS (always for HTTPS; SOCKS as the server offers).</summary>
-    internal bool TlsToProxy => Protocol == ProxyProtocol.Https || UseTls;
+    /// <summary>Whether the way to the proxy itself is wrapped in TLS, as the engine's configuration has it (sing-box speaks SOCKS without TLS).</summary>
+    internal bool TlsToProxy => ProxyUri.Scheme == "https";
 
     public override string ToString() => (Host.Contains(':') ? "[" + Host + "]" : Host) + ":" + Port;
 }

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
@@ -435,25 +434,6 @@ public sealed class SessionController : IAsyncDisposable
             },
             ConnectTimeout = TimeSpan.FromSeconds(10),
         };
-        // HttpClient speaks TLS to an https:// proxy itself; SOCKS inside TLS needs the TLS layer
-        // under it, on the connection to the proxy.
-        if (endpoint.TlsToProxy && endpoint.Protocol is ProxyProtocol.Socks4 or ProxyProtocol.Socks5)
-            handler.ConnectCallback = async (context, ct) =>
-            {
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                try
-                {
-                    await socket.ConnectAsync(context.DnsEndPoint, ct);
-                    var tls = new SslStream(new NetworkStream(socket, ownsSocket: true));
-                    await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = endpoint.Host }, ct);
-                    return tls;
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
-            };
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
         try
         {

@@ -65,12 +65,14 @@ public sealed class SessionTests
         using var http = Peer.Tinyproxy("user", "right");
         using var socks = Peer.Microsocks("user", "right");
         Environment.SetEnvironmentVariable("PROXYSWITCHER_EXIT_IP_URL", echo.Url);
+        const string passed = "Проверка пройдена: прокси 127.0.0.1:{0} отвечает, логин и пароль приняты. Адрес выхода: 127.0.0.1.";
+        const string refused = "Прокси 127.0.0.1:{0} отвечает, но отклонил логин или пароль.";
         var cases = new (ProxyProtocol Protocol, int Port, string Password, string Expected)[]
         {
-            (ProxyProtocol.Http, http.Port, "right", "Проверка пройдена: прокси 127.0.0.1:{0} отвечает, логин и пароль приняты. Адрес выхода: 127.0.0.1."),
-            (ProxyProtocol.Http, http.Port, "wrong", "Прокси 127.0.0.1:{0} отвечает, но отклонил логин или пароль."),
-            (ProxyProtocol.Socks5, socks.Port, "right", "Проверка пройдена: прокси 127.0.0.1:{0} отвечает, логин и пароль приняты. Адрес выхода: 127.0.0.1."),
-            (ProxyProtocol.Socks5, socks.Port, "wrong", "Прокси 127.0.0.1:{0} отвечает, но отклонил логин или пароль."),
+            (ProxyProtocol.Http, http.Port, "right", passed), (ProxyProtocol.Http, http.Port, "wrong", refused),
+            (ProxyProtocol.Socks5, socks.Port, "right", passed), (ProxyProtocol.Socks5, socks.Port, "wrong", refused),
+            // microsocks speaks no TLS, so an HTTPS proxy's handshake fails there.
+            (ProxyProtocol.Https, socks.Port, "right", "Прокси 127.0.0.1:{0}: TLS-соединение не установлено"),
             (ProxyProtocol.Http, Peer.FreePort(), "right", "Прокси 127.0.0.1:{0} недоступен"),
         };
         foreach (var (protocol, port, password, expected) in cases)
@@ -78,7 +80,7 @@ public sealed class SessionTests
             await using var session = new SessionController(SingBoxStandIn.EnginePath, null, null);
             var statuses = new List<string>();
             session.StatusChanged += statuses.Add;
-            session.ConfigureProxy(ProxyEndpoint.Create("127.0.0.1", port, protocol, false));
+            session.ConfigureProxy(ProxyEndpoint.Create("127.0.0.1", port, protocol, protocol == ProxyProtocol.Https));
             await session.CheckAsync("user", password, CancellationToken.None);
             Assert.StartsWith(string.Format(expected, port), statuses[^1]);
             Assert.False(session.IsRunning);
