@@ -51,6 +51,7 @@ public partial class MainWindow:Window
   if((System.Windows.Application.Current as App)?.PortableActivationPending is not true)InitializeTray();
   // SystemEvents is a static event, so the flag records that this window must be detached from it.
   Microsoft.Win32.SystemEvents.PowerModeChanged+=OnPowerModeChanged;_powerEventsSubscribed=true;Diagnostics?.Write("ui.ready","Главное окно готово.");
+  InitializeAutoConnect();BeginAutoConnectOnce();
  }
  /// <summary>
  /// Status can come from another thread, so _disposed is checked again once the update runs.

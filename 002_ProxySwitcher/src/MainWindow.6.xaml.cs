@@ -240,7 +240,7 @@ public partial class MainWindow : Window
             // Re-detection hides the card after a successful removal and keeps it after a failure.
             // It is awaited before commands are refreshed.
             await RefreshLegacyInstallCardAsync();
-            RefreshUiCommands();
+            RefreshControls();
         }
     }
     private void OnThemeChanged(object sender, RoutedEventArgs e)
