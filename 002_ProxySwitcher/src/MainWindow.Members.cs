@@ -217,7 +217,7 @@ public partial class MainWindow
         if (_observedBroker is null)
             return;
         _observedBroker.StateChanged -= OnObservedBrokerStateChanged;
-        _observedBroker = null;
+        _observedBroker = null!;
     }
 
     private void OnObservedBrokerStateChanged()
@@ -274,15 +274,19 @@ public partial class MainWindow
                 _ => ("Мессенджеры", "мессенджеры общение")
             };
             var panel = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-            panel.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) });
+            var heading = new TextBlock { Text = title };
+            heading.SetResourceReference(StyleProperty, "CardHeading");
+            panel.Children.Add(heading);
             var cardsHost = new WrapPanel();
             panel.Children.Add(cardsHost);
             var cards = new List<Border>();
             foreach (var preset in group)
             {
                 var content = new StackPanel();
-                content.Children.Add(new TextBlock { Text = preset.Name, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-                var executables = new TextBlock { Text = string.Join(", ", preset.Executables), Margin = new Thickness(0, 4, 0, 0) };
+                var name = new TextBlock { Text = preset.Name, Margin = new Thickness(0, 0, 0, 2) };
+                name.SetResourceReference(StyleProperty, "CardHeading");
+                content.Children.Add(name);
+                var executables = new TextBlock { Text = string.Join(", ", preset.Executables) };
                 executables.SetResourceReference(StyleProperty, "HelpText");
                 content.Children.Add(executables);
                 var status = new TextBlock { Margin = new Thickness(0, 8, 0, 8) };
@@ -294,17 +298,9 @@ public partial class MainWindow
                 var button = new Button { Content = "Добавить", Tag = preset.Id, HorizontalAlignment = HorizontalAlignment.Left };
                 button.Click += OnAddLibraryService;
                 content.Children.Add(button);
-                var card = new Border
-                {
-                    Width = 250,
-                    Padding = new Thickness(14),
-                    Margin = new Thickness(0, 0, 12, 12),
-                    CornerRadius = new CornerRadius(10),
-                    BorderThickness = new Thickness(1),
-                    Child = content
-                };
-                card.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
-                card.SetResourceReference(Border.BorderBrushProperty, "CardLineBrush");
+                // The look of the fixed cards (MainWindow.xaml's LibraryCard style).
+                var card = new Border { Child = content };
+                card.SetResourceReference(StyleProperty, "LibraryCard");
                 cardsHost.Children.Add(card);
                 cards.Add(card);
                 string searchText = string.Join(' ', new[] { preset.Name, preset.Id, searchWords, "приложения" }.Concat(preset.Executables));
