@@ -91,7 +91,7 @@ public partial class MainWindow
     private void OnAutoConnectSettingChanged(object sender, RoutedEventArgs e)
     {
         if (_loadingProfile || _loadingStartup || _loadingRoutingMode || _loadingProtocol
-            || _syncingHome || _syncingLibrary || _syncingPasswordBoxes || _closing || _disposed)
+            || _editingCountry || _syncingHome || _syncingLibrary || _syncingPasswordBoxes || _closing || _disposed)
             return;
         CancelAutoConnect();
         RefreshAutoConnectControls();
