@@ -53,7 +53,7 @@ public partial class App : Application
                 // Without the hash the update monitor treats the installed release as unknown.
                 Diagnostics?.Exception("app.release_manifest", ex);
             }
-            Broker = new AppLifetimePortableEngineBroker(Path.Combine(appDirectory, "ProxySwitcher.Broker.exe"), Diagnostics);
+            Broker = new AppLifetimePortableEngineBroker(Path.Combine(appDirectory, "ProxySwitcher.Broker.exe"), Diagnostics, InstalledReleaseSha256);
             // The window must see the pending gate from its constructor on, so it holds the tray,
             // updates and geo lookup until the queued update has been dealt with.
             PortableActivationPending = true;

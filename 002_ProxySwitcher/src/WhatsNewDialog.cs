@@ -5,7 +5,7 @@ using ProxySwitcher.Core;
 namespace ProxySwitcher;
 
 /// <summary>
-/// Shows the installed version and, when a newer one is known, the available version.
+/// Shows the installed version with its release notes and, when a newer one is known, the available version.
 /// </summary>
 internal sealed class WhatsNewDialog : Window
 {
@@ -29,6 +29,8 @@ internal sealed class WhatsNewDialog : Window
             Margin = new Thickness(0, 0, 0, 10)
         });
         panel.Children.Add(new TextBlock { Text = "Установлена версия " + Describe(installedVersion), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
+        foreach (string note in ReleaseChangelog.EntriesFor(installedVersion))
+            panel.Children.Add(new TextBlock { Text = "• " + note, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) });
         if (availableVersion is not null && availableVersion > installedVersion)
             panel.Children.Add(new TextBlock { Text = "Доступна версия " + Describe(availableVersion) + ". Установить её можно в разделе «Система».", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
         var close = new Button { Content = "Закрыть", IsDefault = true, IsCancel = true, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
