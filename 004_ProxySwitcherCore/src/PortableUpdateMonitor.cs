@@ -195,7 +195,7 @@ public sealed class PortableUpdateMonitor : IUpdateMonitor, IPortableUpdateMonit
     {
         var inspection = await new PortableUserUpdateTransaction(_root, _configuration).InspectQueuedUpdateAsync(cancellationToken).ConfigureAwait(false);
         return inspection is { Kind: QueuedUpdateKind.Ready or QueuedUpdateKind.ConfirmationFailed, Version: { } version }
-               && version > _current && inspection.ReleaseSha256 != _installedReleaseSha256
+               && version > _current && !string.Equals(inspection.ReleaseSha256, _installedReleaseSha256, StringComparison.OrdinalIgnoreCase)
             ? version : null;
     }
 

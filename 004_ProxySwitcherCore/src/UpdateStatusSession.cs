@@ -60,6 +60,7 @@ public sealed class UpdateStatusSession : IDisposable
         if (_closed) return;
         _closed = true;
         _armed = false;
-        File.Delete(_path);
+        // The pending folder may be gone already (replaced by a newer staging); then so is the status.
+        if (File.Exists(_path)) File.Delete(_path);
     }
 }
