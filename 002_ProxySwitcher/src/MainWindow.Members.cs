@@ -163,7 +163,14 @@ public partial class MainWindow
         // Neither the gate flag nor a broker that is still starting raises one event for both, so
         // this polls; the token ends the wait.
         while ((Application.Current as App)?.PortableActivationPending == true || CurrentPortableBroker is { IsReady: false })
+        {
+            // A declined, failed or ended broker does not become ready by itself (only «Подключить»
+            // retries it), so the run ends with a report instead of waiting for good.
+            if ((Application.Current as App)?.PortableActivationPending != true && CurrentPortableBroker is
+                { State: AppLifetimeBrokerState.ElevationDeclined or AppLifetimeBrokerState.Failed or AppLifetimeBrokerState.Exited })
+                throw new UserVisibleException("сетевой компонент не запущен. Подключитесь вручную.");
             await Task.Delay(250, cancellationToken);
+        }
         await WaitWhileUpdatePromptOpenAsync(cancellationToken);
     }
 

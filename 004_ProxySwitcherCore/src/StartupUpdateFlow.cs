@@ -3,6 +3,8 @@ namespace ProxySwitcher.Core;
 /// <summary>
 /// Installs a queued portable update at startup (or on an explicit retry): inspect, re-check the files, open the root
 /// launcher's status window, record the attempt, stop the broker, arm the status, hand off to the launcher and close.
+/// The host is the window: every step resumes on the caller's context, so <see cref="IStartupUpdateHost.CloseForHandoff"/>
+/// runs on the UI thread that owns it.
 /// </summary>
 public static class StartupUpdateFlow
 {
@@ -12,7 +14,7 @@ public static class StartupUpdateFlow
         QueuedUpdateInspection queue;
         try
         {
-            queue = await host.InspectAsync(cancellationToken).ConfigureAwait(false);
+            queue = await host.InspectAsync(cancellationToken);
         }
         catch
         {
@@ -36,7 +38,7 @@ public static class StartupUpdateFlow
             host.Observe(new StartupUpdateState { Phase = StartupUpdatePhase.Queued, Queue = queue });
             try
             {
-                await host.PrepareAsync(queue, new ObservingProgress(host, queue), cancellationToken).ConfigureAwait(false);
+                await host.PrepareAsync(queue, new ObservingProgress(host, queue), cancellationToken);
             }
             catch (InvalidDataException)
             {
@@ -44,40 +46,40 @@ public static class StartupUpdateFlow
             }
 
             host.Observe(new StartupUpdateState { Phase = StartupUpdatePhase.Launching, Queue = queue });
-            await host.OpenStatusAsync(queue, cancellationToken).ConfigureAwait(false);
+            await host.OpenStatusAsync(queue, cancellationToken);
             statusOpen = true;
 
             host.Observe(new StartupUpdateState { Phase = StartupUpdatePhase.RecordingAttempt, Queue = queue });
-            var claim = await host.ClaimAsync(queue, explicitRetry, cancellationToken).ConfigureAwait(false);
+            var claim = await host.ClaimAsync(queue, explicitRetry, cancellationToken);
             if (claim.Attempt is not { } attempt)
             {
-                await AbortAsync(host).ConfigureAwait(false);
+                await AbortAsync(host);
                 return Refused(host, queue);
             }
 
             host.Observe(new StartupUpdateState { Phase = StartupUpdatePhase.Waiting, Queue = queue });
-            if (!await host.StopComponentAsync(cancellationToken).ConfigureAwait(false))
+            if (!await host.StopComponentAsync(cancellationToken))
             {
-                await AbortAsync(host).ConfigureAwait(false);
+                await AbortAsync(host);
                 return Failed(host, queue);
             }
-            await host.ArmStatusAsync(attempt, cancellationToken).ConfigureAwait(false);
+            await host.ArmStatusAsync(attempt, cancellationToken);
             host.Observe(new StartupUpdateState { Phase = StartupUpdatePhase.Installing, Queue = queue });
         }
         catch
         {
-            if (statusOpen) await AbortAsync(host).ConfigureAwait(false);
+            if (statusOpen) await AbortAsync(host);
             return Failed(host, queue);
         }
 
         try
         {
-            await host.HandoffAsync(cancellationToken).ConfigureAwait(false);
+            await host.HandoffAsync(cancellationToken);
         }
         catch (OperationCanceledException)
         {
             // Cancelled before anything was requested (the host throws it for a closing window): nothing was handed off.
-            await AbortAsync(host).ConfigureAwait(false);
+            await AbortAsync(host);
             return Failed(host, queue);
         }
         catch
@@ -108,7 +110,7 @@ public static class StartupUpdateFlow
     {
         try
         {
-            await host.AbortStatusAsync(CancellationToken.None).ConfigureAwait(false);
+            await host.AbortStatusAsync(CancellationToken.None);
         }
         catch
         {
