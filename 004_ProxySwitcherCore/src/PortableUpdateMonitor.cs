@@ -5,99 +5,24 @@ namespace ProxySwitcher.Core;
 /// hours, downloads the offered package on request and has a <see cref="PortableUserUpdateTransaction"/> stage it, and
 /// finds a staged update again after a restart.
 /// </summary>
-public sealed class PortableUpdateMonitor : IUpdateMonitor, IPortableUpdateMonitor, IDisposable
+public sealed class PortableUpdateMonitor : ChannelUpdateMonitor, IPortableUpdateMonitor
 {
-    private static readonly TimeSpan Interval = TimeSpan.FromHours(2);
-
-    private readonly Version _current;
-    private readonly UpdateConfiguration _configuration;
     private readonly string _root;
     private readonly string? _installedReleaseSha256;
-    private readonly HttpClient _http = ChannelClient.CreateHttpClient();
-    private readonly CancellationTokenSource _lifetime = new();
-    private readonly Lock _gate = new();
     // One download and staging at a time; a second caller waits its turn instead of racing for the pending folder.
     private readonly SemaphoreSlim _queueLock = new(1, 1);
-    private UpdateObservation _observation = UpdateObservation.Checking();
-    private UpdateOffer? _offer;
-    private Task? _check;
-    private bool _downloading;
-    private bool _disposed;
-    private Timer? _timer;
 
     /// <param name="installedReleaseSha256">SHA-256 of the running release's release.json: a staged release with the same one is what runs, not an update.</param>
     public PortableUpdateMonitor(Version currentVersion, UpdateConfiguration configuration, string portableRoot, string? installedReleaseSha256)
+        : base(currentVersion, configuration, UpdateOffer.PortableDocument)
     {
-        _current = AppVersionInfo.ToChannelVersion(currentVersion);
-        _configuration = configuration;
         _root = portableRoot;
         _installedReleaseSha256 = installedReleaseSha256;
     }
 
-    public UpdateObservation Observation { get { lock (_gate) return _observation; } }
-
-    /// <summary>True while a check or a download runs.</summary>
-    public bool IsBusy { get { lock (_gate) return _check is not null || _downloading; } }
-
-    /// <summary>Raised, possibly off the UI thread, when <see cref="Observation"/> or <see cref="IsBusy"/> changes.</summary>
-    public event Action? Changed;
-
-    public void Start()
-    {
-        lock (_gate)
-        {
-            if (_disposed || _timer is not null) return;
-            _timer = new Timer(_ => _ = CheckAsync(), null, TimeSpan.Zero, Interval);
-        }
-    }
-
-    /// <summary>Checks the channel; joins a check already running; does nothing while downloading.</summary>
-    public Task CheckAsync()
-    {
-        Task check;
-        lock (_gate)
-        {
-            if (_disposed || _downloading) return Task.CompletedTask;
-            if (_check is not null) return _check;
-            _check = check = Task.Run(RunCheckAsync);
-        }
-        Changed?.Invoke();
-        return check;
-    }
-
-    private async Task RunCheckAsync()
-    {
-        UpdateObservation result;
-        UpdateOffer? offer = null;
-        try
-        {
-            offer = await ChannelClient.FetchOfferAsync(_http, _configuration, UpdateOffer.PortableDocument, _lifetime.Token).ConfigureAwait(false);
-            if (offer.IsExpired(DateTimeOffset.UtcNow)) throw new UpdateFailureException(UpdateFailureCode.OfferExpired);
-            result = offer.Version <= _current ? UpdateObservation.UpToDate(_current)
-                // The offered release may be staged already (downloaded before a restart).
-                : await StagedVersionAsync(_lifetime.Token).ConfigureAwait(false) == offer.Version ? Ready(offer.Version)
-                : UpdateObservation.Available(offer.Version);
-        }
-        catch (Exception e)
-        {
-            offer = null;
-            result = e is UpdateFailureException failure
-                ? UpdateObservation.Failure(failure.Code, failure.HttpStatus)
-                : UpdateObservation.Failure(UpdateFailureCode.NetworkError);
-        }
-        lock (_gate)
-        {
-            _check = null;
-            if (_disposed) return;
-            // A staged release of the same version stays ready; anything else takes the new result.
-            if (!(_observation.Status == UpdateStatus.ReadyToInstall && result.AvailableVersion == _observation.AvailableVersion))
-            {
-                _observation = result;
-                _offer = result.Status is UpdateStatus.Available or UpdateStatus.ReadyToInstall ? offer : null;
-            }
-        }
-        Changed?.Invoke();
-    }
+    /// <summary>The offered release may be staged already (downloaded before a restart).</summary>
+    private protected override async Task<UpdateObservation> NewerOfferedAsync(Version version)
+        => await StagedVersionAsync(_lifetime.Token).ConfigureAwait(false) == version ? Ready(version) : UpdateObservation.Available(version);
 
     /// <summary>
     /// Downloads the offered package, checks it against the signed offer and has <paramref name="transaction"/> stage it;
@@ -164,7 +89,7 @@ public sealed class PortableUpdateMonitor : IUpdateMonitor, IPortableUpdateMonit
             finally
             {
                 lock (_gate) _downloading = false;
-                Changed?.Invoke();
+                RaiseChanged();
             }
         }
         finally
@@ -186,7 +111,7 @@ public sealed class PortableUpdateMonitor : IUpdateMonitor, IPortableUpdateMonit
             if (_disposed || _observation.Status != UpdateStatus.ReadyToInstall) return false;
             _observation = _offer is { } offer ? UpdateObservation.Available(offer.Version) : UpdateObservation.UpToDate(_current);
         }
-        Changed?.Invoke();
+        RaiseChanged();
         return false;
     }
 
@@ -206,26 +131,4 @@ public sealed class PortableUpdateMonitor : IUpdateMonitor, IPortableUpdateMonit
             Stage = UpdateStage.ReadyToInstall,
             DownloadPercent = 100,
         };
-
-    private void Publish(UpdateObservation observation)
-    {
-        lock (_gate)
-        {
-            if (_disposed) return;
-            _observation = observation;
-        }
-        Changed?.Invoke();
-    }
-
-    public void Dispose()
-    {
-        lock (_gate)
-        {
-            if (_disposed) return;
-            _disposed = true;
-        }
-        _timer?.Dispose();
-        _lifetime.Cancel();
-        _http.Dispose();
-    }
 }

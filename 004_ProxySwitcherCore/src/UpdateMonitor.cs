@@ -4,89 +4,11 @@ namespace ProxySwitcher.Core;
 /// Watches the regular (installer) channel: checks the signed <c>latest.json</c> now and every two hours, and downloads
 /// and checks the offered installer on request.
 /// </summary>
-public sealed class UpdateMonitor : IUpdateMonitor, IDisposable
+public sealed class UpdateMonitor : ChannelUpdateMonitor
 {
-    private static readonly TimeSpan Interval = TimeSpan.FromHours(2);
-
-    private readonly Version _current;
-    private readonly UpdateConfiguration _configuration;
-    private readonly HttpClient _http = ChannelClient.CreateHttpClient();
-    private readonly CancellationTokenSource _lifetime = new();
-    private readonly Lock _gate = new();
-    private UpdateObservation _observation = UpdateObservation.Checking();
-    private UpdateOffer? _offer;
-    private Task? _check;
-    private bool _downloading;
-    private bool _disposed;
-    private Timer? _timer;
-
     public UpdateMonitor(Version currentVersion, UpdateConfiguration configuration)
+        : base(currentVersion, configuration, UpdateOffer.InstallerDocument)
     {
-        _current = AppVersionInfo.ToChannelVersion(currentVersion);
-        _configuration = configuration;
-    }
-
-    public UpdateObservation Observation { get { lock (_gate) return _observation; } }
-
-    /// <summary>True while a check or a download runs.</summary>
-    public bool IsBusy { get { lock (_gate) return _check is not null || _downloading; } }
-
-    /// <summary>Raised, possibly off the UI thread, when <see cref="Observation"/> or <see cref="IsBusy"/> changes.</summary>
-    public event Action? Changed;
-
-    public void Start()
-    {
-        lock (_gate)
-        {
-            if (_disposed || _timer is not null) return;
-            _timer = new Timer(_ => _ = CheckAsync(), null, TimeSpan.Zero, Interval);
-        }
-    }
-
-    /// <summary>Checks the channel; joins a check already running; does nothing while downloading.</summary>
-    public Task CheckAsync()
-    {
-        Task check;
-        lock (_gate)
-        {
-            if (_disposed || _downloading) return Task.CompletedTask;
-            if (_check is not null) return _check;
-            // Task.Run: the check's end takes the lock, so it cannot clear _check before it is set here.
-            _check = check = Task.Run(RunCheckAsync);
-        }
-        Changed?.Invoke();
-        return check;
-    }
-
-    private async Task RunCheckAsync()
-    {
-        UpdateObservation result;
-        UpdateOffer? offer = null;
-        try
-        {
-            offer = await ChannelClient.FetchOfferAsync(_http, _configuration, UpdateOffer.InstallerDocument, _lifetime.Token).ConfigureAwait(false);
-            if (offer.IsExpired(DateTimeOffset.UtcNow)) throw new UpdateFailureException(UpdateFailureCode.OfferExpired);
-            result = offer.Version > _current ? UpdateObservation.Available(offer.Version) : UpdateObservation.UpToDate(_current);
-        }
-        catch (Exception e)
-        {
-            offer = null;
-            result = e is UpdateFailureException failure
-                ? UpdateObservation.Failure(failure.Code, failure.HttpStatus)
-                : UpdateObservation.Failure(UpdateFailureCode.NetworkError);
-        }
-        lock (_gate)
-        {
-            _check = null;
-            if (_disposed) return;
-            // A verified download of the same release stays ready; anything else takes the new result.
-            if (!(_observation.Status == UpdateStatus.ReadyToInstall && result.AvailableVersion == _observation.AvailableVersion))
-            {
-                _observation = result;
-                _offer = result.Status == UpdateStatus.Available ? offer : null;
-            }
-        }
-        Changed?.Invoke();
     }
 
     /// <summary>
@@ -157,29 +79,7 @@ public sealed class UpdateMonitor : IUpdateMonitor, IDisposable
         {
             file?.Dispose();
             lock (_gate) _downloading = false;
-            Changed?.Invoke();
+            RaiseChanged();
         }
-    }
-
-    private void Publish(UpdateObservation observation)
-    {
-        lock (_gate)
-        {
-            if (_disposed) return;
-            _observation = observation;
-        }
-        Changed?.Invoke();
-    }
-
-    public void Dispose()
-    {
-        lock (_gate)
-        {
-            if (_disposed) return;
-            _disposed = true;
-        }
-        _timer?.Dispose();
-        _lifetime.Cancel();
-        _http.Dispose();
     }
 }
