@@ -70,7 +70,7 @@ public partial class MainWindow
     private bool _syncingPasswordBoxes;
     private ProxySwitcher.Core.RuleProfile _rule;
     private bool _rulesDirty;
-    private IReadOnlyList<ProxySwitcher.Core.RuleProfile> _allRules;
+    private IReadOnlyList<ProxySwitcher.Core.RuleProfile> _allRules = [];
     private Func<MessageBoxResult> _isolatedRulesConfirmation;
     private bool _changingNavigation;
     private const int MaxRenderedDomainChips = 80;

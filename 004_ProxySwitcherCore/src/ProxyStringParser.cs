@@ -94,9 +94,13 @@ public static class ProxyStringParser
             var userInfo = text[..at];
             var colon = userInfo.IndexOf(':');
             (username, password) = colon < 0 ? (userInfo, "") : (userInfo[..colon], userInfo[(colon + 1)..]);
-            if (!TryHostAndRest(text[(at + 1)..], out host, out rest) || rest.Length != 1) return false;
-            port = rest[0];
-            return true;
+            if (TryHostAndRest(text[(at + 1)..], out host, out rest) && rest.Length == 1)
+            {
+                port = rest[0];
+                return true;
+            }
+            // Not that form: the '@' may be part of the password in host:port:user:password.
+            (host, username, password) = ("", "", "");
         }
         // host:port or host:port:user:password (the password may hold ':').
         if (!TryHostAndRest(text, out host, out rest) || rest.Length is not (1 or 3)) return false;
