@@ -416,8 +416,8 @@ public partial class MainWindow
     /// </summary>
     private bool ToggleLibraryPreset(LibraryPresetSpec spec)
     {
-        var currentLines = DomainsInput.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
-        var currentApplicationLines = ApplicationsInput.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
+        var currentLines = DomainsInput.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var currentApplicationLines = ApplicationsInput.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         List<string>? currentDomains = null;
         // A bad domain list blocks a preset that has domains. For other presets it is tolerated
