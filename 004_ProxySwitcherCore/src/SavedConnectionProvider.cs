@@ -44,8 +44,8 @@ public sealed class SavedConnectionProvider
         }
         string username = profile.Username.Trim();
         string password = "";
-        // As on a manual connect: SOCKS5 goes without a password; otherwise a username needs one.
-        if (profile.Protocol != ProxyProtocol.Socks5 && username.Length > 0)
+        // As on a manual connect: SOCKS4 sends a User ID without a password; otherwise a username needs one.
+        if (profile.Protocol != ProxyProtocol.Socks4 && username.Length > 0)
         {
             if (!profile.HasSavedPassword)
             {
