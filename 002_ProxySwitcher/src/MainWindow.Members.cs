@@ -123,8 +123,9 @@ public partial class MainWindow
         }
         cancellationToken.ThrowIfCancellationRequested();
         // The same refusals as OnConnect; the state may have changed since the coordinator checked.
+        // A declined UAC prompt is asked again only on a click, so here the broker must be ready.
         if (_busy || _stopping || _closing || _disposed || _updateAction || _portableRestarting
-            || !BrokerAllowsConnect || _session?.IsRunning == true || (_session is null && _isolatedConnect is null))
+            || CurrentPortableBroker is { IsReady: false } || _session?.IsRunning == true || (_session is null && _isolatedConnect is null))
             throw new OperationCanceledException();
         Diagnostics?.RegisterSecret(snapshot.Username);
         Diagnostics?.RegisterSecret(snapshot.Password);
@@ -156,13 +157,15 @@ public partial class MainWindow
 
     /// <summary>
     /// The coordinator's wait before it connects: the startup update gate has passed, the portable
-    /// broker (if any) is ready, and no update prompt is open.
+    /// broker (if any) has finished starting, and no update prompt is open.
     /// </summary>
     private async Task WaitForBrokerAndPromptReadyAsync(CancellationToken cancellationToken)
     {
         // Neither the gate flag nor a broker that is still starting raises one event for both, so
-        // this polls; the token ends the wait.
-        while ((Application.Current as App)?.PortableActivationPending == true || CurrentPortableBroker is { IsReady: false })
+        // this polls; the token ends the wait. A declined, failed or ended broker will not become
+        // ready by itself, so the wait ends there too and the connect is refused.
+        while ((Application.Current as App)?.PortableActivationPending == true
+               || CurrentPortableBroker is { State: AppLifetimeBrokerState.Idle or AppLifetimeBrokerState.Launching or AppLifetimeBrokerState.Connecting })
             await Task.Delay(250, cancellationToken);
         await WaitWhileUpdatePromptOpenAsync(cancellationToken);
     }

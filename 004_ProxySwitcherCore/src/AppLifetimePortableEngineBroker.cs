@@ -130,7 +130,9 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
         var process = _process;
         if (process is null)
         {
-            // No broker was ever started (or elevation was declined): nothing runs.
+            // No broker was ever started (or elevation was declined): nothing runs. A prompt still
+            // open loses its pipe, so a broker it starts gives up instead of connecting.
+            _pipe?.Dispose();
             _exitConfirmed = true;
             return true;
         }
@@ -218,14 +220,16 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
         Process? process;
         try
         {
-            process = Process.Start(new ProcessStartInfo(_brokerPath)
+            // Process.Start returns only once the UAC prompt is answered; off the caller's (UI) thread,
+            // so the window keeps painting and shows the Launching state meanwhile.
+            process = await Task.Run(() => Process.Start(new ProcessStartInfo(_brokerPath)
             {
                 UseShellExecute = true,
                 Verb = "runas",
                 WorkingDirectory = Path.GetDirectoryName(_brokerPath),
                 Arguments = string.Join(' ', "--broker", Environment.ProcessId.ToString(CultureInfo.InvariantCulture),
                     identity.ToString(CultureInfo.InvariantCulture), tokenText),
-            }) ?? throw new InvalidOperationException("The broker process was not started.");
+            }), CancellationToken.None).ConfigureAwait(false) ?? throw new InvalidOperationException("The broker process was not started.");
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == ElevationCancelled)
         {
@@ -243,9 +247,10 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
 
         using var connectWait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         connectWait.CancelAfter(ConnectTimeout);
-        var connect = pipe.WaitForConnectionAsync(connectWait.Token);
         try
         {
+            // Inside the try: a shutdown while the prompt was open has disposed the pipe.
+            var connect = pipe.WaitForConnectionAsync(connectWait.Token);
             // A broker that fails its own checks exits (64-67) instead of connecting.
             await Task.WhenAny(connect, process.WaitForExitAsync(connectWait.Token)).ConfigureAwait(false);
             if (!connect.IsCompletedSuccessfully)

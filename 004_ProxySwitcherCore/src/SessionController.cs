@@ -162,7 +162,16 @@ public sealed class SessionController : IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
-            SetExitIp(new(ProxyExitIpStatus.NotDetermined, null));
+            // A cancelled connect leaves nothing running, as a cancel during the start does: the
+            // window then reports the action as cancelled and puts the offline guard back.
+            try
+            {
+                await StopAsync();
+            }
+            catch (Exception stopError)
+            {
+                _diagnostics?.Exception("session.cancel_cleanup", stopError);
+            }
             throw;
         }
         if (!IsRunning)
@@ -205,8 +214,10 @@ public sealed class SessionController : IAsyncDisposable
         watch?.Dispose();
         using (var timeout = new CancellationTokenSource(StopTimeout))
         {
-            if (viaBroker)
-                await _broker!.StopEngineAsync(timeout.Token);
+            // A broker that is no longer ready took its engine with it (its host kills the engine
+            // when the pipe closes), and it could not answer a stop anyway.
+            if (viaBroker && _broker!.IsReady)
+                await _broker.StopEngineAsync(timeout.Token);
             if (engine is not null && !HasExited(engine))
             {
                 try
