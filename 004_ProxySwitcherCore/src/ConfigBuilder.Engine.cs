@@ -46,6 +46,9 @@ public static partial class ConfigBuilder
         }
 
         var config = Skeleton(dnsRules, rules, settings.ProxyAllPc ? ProxyTag : DirectTag);
+        // sing-box looks processes up only for process rules otherwise; the Connections page names
+        // every connection's program (clash_api's processPath), domain-only rule sets included.
+        config["route"]!["find_process"] = true;
         config["outbounds"] = new JsonArray(ProxyOutbound(endpoint, username, password), Direct());
         config["experimental"] = new JsonObject
         {
