@@ -12,6 +12,8 @@ public static partial class ConfigBuilder
     private const string DnsTag = "local";
     /// <summary>Telegram Desktop's executable, matched when no Telegram path is set.</summary>
     private const string TelegramExecutable = "Telegram.exe";
+    /// <summary>The window's own executable (AssemblyName of 002).</summary>
+    private const string AppExecutable = "ProxySwitcher.exe";
 
     /// <summary>The sing-box configuration of a session; <paramref name="clashSecret"/> guards clash_api on <paramref name="clashAddress"/>.</summary>
     public static string Build(AppSettings settings, ProxyEndpoint endpoint, string username, string password, string clashAddress, string clashSecret)
@@ -30,6 +32,10 @@ public static partial class ConfigBuilder
         var rules = CommonRules();
         // The local network never goes through the proxy, whole-PC mode included.
         rules.Add(new JsonObject { ["ip_is_private"] = true, ["outbound"] = DirectTag });
+        // The app's own requests go direct: its proxy check talks to the proxy itself, which in
+        // whole-PC mode would otherwise be tunnelled through that same proxy (and often refused),
+        // and the client's country is the client's, not the proxy's.
+        rules.Add(new JsonObject { ["process_name"] = Strings([AppExecutable]), ["outbound"] = DirectTag });
         AddMatchRules(rules, executables, domains, new JsonObject { ["outbound"] = ProxyTag });
         if (settings.ProxyAllPc)
             // An HTTP(S) proxy carries no UDP; refusing it makes programs fall back to TCP instead of leaking direct.
