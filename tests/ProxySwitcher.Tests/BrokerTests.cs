@@ -115,11 +115,16 @@ public class BrokerTests
     {
         foreach (var state in Enum.GetValues<AppLifetimeBrokerState>().Where(s => s != AppLifetimeBrokerState.Failed))
             Assert.Null(PortableBrokerStatusText.FailurePriority(state, true, AppLifetimePortableEngineBroker.PhaseShutdown, 0));
-        var texts = new[] { (false, "connect", 64), (false, "connect", 65), (false, "connect", 66), (false, "handshake", 67),
-                (true, "session", 0), (false, "launch", (int?)null), (false, "handshake", null), (false, "connect", null) }
-            .Select(c => PortableBrokerStatusText.FailurePriority(AppLifetimeBrokerState.Failed, c.Item1, c.Item2, c.Item3)).ToList();
-        Assert.All(texts, Assert.NotNull);
-        Assert.Equal(texts.Count, texts.Distinct().Count());
+        // The broker's exit code names the check that stopped it, even after it was ready; without one, the step it reached.
+        var cases = new (bool Ready, string Phase, int? Exit, string Text)[]
+        {
+            (false, "connect", 64, "неверными параметрами"), (true, "session", 65, "Файлы приложения не прошли проверку"),
+            (false, "connect", 66, "не смог связаться"), (false, "handshake", 67, "не подтвердил подключение"),
+            (true, "session", 0, "неожиданно остановился"), (false, AppLifetimePortableEngineBroker.PhaseLaunch, null, "Не удалось запустить"),
+            (false, AppLifetimePortableEngineBroker.PhaseHandshake, null, "проверку подлинности"), (false, "connect", null, "не запустился"),
+        };
+        foreach (var c in cases)
+            Assert.Contains(c.Text, PortableBrokerStatusText.FailurePriority(AppLifetimeBrokerState.Failed, c.Ready, c.Phase, c.Exit));
     }
 
     private static async Task<PortableBrokerFrame> RequestAsync(Stream pipe, int type, string payload, int id)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using ProxySwitcher.Core;
 
@@ -40,17 +41,19 @@ public sealed class SessionTests
         using var proxy = Peer.Tinyproxy("user", "right");
         Environment.SetEnvironmentVariable("PROXYSWITCHER_EXIT_IP_URL", "http://127.0.0.1:" + Peer.FreePort() + "/");
         await using var session = new SessionController(SingBoxStandIn.EnginePath, null, null);
-        var statuses = new List<string>();
-        session.StatusChanged += statuses.Add;
+        // The engine's exit is reported from another thread while the test reads the lines.
+        var lines = new ConcurrentQueue<string>();
+        session.StatusChanged += lines.Enqueue;
         session.ConfigureProxy(ProxyEndpoint.Create("127.0.0.1", proxy.Port, ProxyProtocol.Http, false));
         await session.ConnectAsync(Settings, "user", "right", CancellationToken.None);
         Assert.True(session.IsRunning);
         Process.GetProcessById(session.EngineProcessId!.Value).Kill();
-        await Until(() => statuses.Any(s => s.StartsWith("Ядро остановилось")));
+        await Until(() => lines.Any(s => s.StartsWith("Ядро остановилось")));
         Assert.False(session.IsRunning);
 
         // An engine that ends at once fails the connect with its own status line.
         await using var broken = new SessionController("/bin/false", null, null);
+        var statuses = new List<string>();
         broken.StatusChanged += statuses.Add;
         broken.ConfigureProxy(ProxyEndpoint.Create("127.0.0.1", proxy.Port, ProxyProtocol.Http, false));
         await Assert.ThrowsAsync<UserVisibleException>(() => broken.ConnectAsync(Settings, "user", "right", CancellationToken.None));

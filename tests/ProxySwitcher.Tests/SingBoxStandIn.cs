@@ -9,6 +9,9 @@ internal static class SingBoxStandIn
 
     private static string Locate()
     {
+        // The stand-in is a .NET program that the sessions kill; without diagnostics its runtime leaves no debug pipes
+        // in the temp folder. Set before any engine starts, as every engine start goes through this path.
+        Environment.SetEnvironmentVariable("DOTNET_EnableDiagnostics", "0");
         // The tests run from tests/ProxySwitcher.Tests/bin/<configuration>/<framework>/.
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var configuration = output.Parent!;
