@@ -92,8 +92,20 @@ public class BrokerTests
                 var config = "{\"experimental\":{\"clash_api\":{\"external_controller\":\"127.0.0.1:" + port + "\",\"secret\":\"s\"}}}";
                 var started = await RequestAsync(server, PortableBrokerProtocol.StartEngine, config, 2);
                 Assert.Equal((PortableBrokerProtocol.Ok, 2), (started.Type, started.RequestId));
-                using (var engineUp = new TcpClient())
-                    await engineUp.ConnectAsync("127.0.0.1", port);
+                // The answer comes once the engine has settled; the stand-in may still be opening its controller.
+                for (var attempt = 0; ; attempt++)
+                {
+                    try
+                    {
+                        using var engineUp = new TcpClient();
+                        await engineUp.ConnectAsync("127.0.0.1", port);
+                        break;
+                    }
+                    catch (SocketException) when (attempt < 100)
+                    {
+                        await Task.Delay(100);
+                    }
+                }
                 // The configuration holds the proxy's credentials: not left on disk.
                 Assert.Empty(Directory.GetFiles(Path.Combine(root.FullName, "broker")));
 
