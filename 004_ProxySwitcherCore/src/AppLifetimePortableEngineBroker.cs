@@ -100,8 +100,17 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
 
     public async Task StartEngineAsync(string configurationJson, CancellationToken cancellationToken)
     {
-        await RequestAsync(PortableBrokerProtocol.StartEngine, Encoding.UTF8.GetBytes(configurationJson), cancellationToken).ConfigureAwait(false);
+        // Set first: the broker's EngineExited notice for this engine may arrive before its answer.
         _engineRunning = true;
+        try
+        {
+            await RequestAsync(PortableBrokerProtocol.StartEngine, Encoding.UTF8.GetBytes(configurationJson), cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            _engineRunning = false;
+            throw;
+        }
     }
 
     public async Task StopEngineAsync(CancellationToken cancellationToken)

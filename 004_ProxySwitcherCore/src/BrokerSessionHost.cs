@@ -147,6 +147,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
         Directory.CreateDirectory(_workDirectory);
         var file = Path.Combine(_workDirectory, guard ? "guard.json" : "session.json");
         await File.WriteAllTextAsync(file, configuration).ConfigureAwait(false);
+        await CheckConfigurationAsync(file).ConfigureAwait(false);
         var info = new ProcessStartInfo(_enginePath)
         {
             UseShellExecute = false,
@@ -176,7 +177,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
             engine.Start();
             engine.BeginOutputReadLine();
             engine.BeginErrorReadLine();
-            // sing-box refuses a bad configuration at once; one second without an exit means it runs.
+            // The configuration passed `check`; an engine that still ends within a second could not start.
             using var settle = new CancellationTokenSource(TimeSpan.FromSeconds(1));
             try
             {
@@ -195,8 +196,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
             DeleteQuietly(file);
             throw;
         }
-        // The engine has read its configuration; the session's holds the proxy credentials.
-        DeleteQuietly(file);
+        // The file (the session's holds the proxy credentials) stays until StopEngineAsync, as the engine may read it late.
         lock (_engineLock)
         {
             _engine = engine;
@@ -228,6 +228,24 @@ public sealed class BrokerSessionHost : IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException)
         {
+        }
+    }
+
+    /// <summary>Runs `&lt;engine&gt; check -c FILE`, which refuses a bad configuration without starting anything.</summary>
+    private async Task CheckConfigurationAsync(string file)
+    {
+        var info = new ProcessStartInfo(_enginePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add("check");
+        info.ArgumentList.Add("-c");
+        info.ArgumentList.Add(file);
+        using var check = Process.Start(info) ?? throw new InvalidOperationException("Ядро не запущено.");
+        var output = check.StandardOutput.ReadToEndAsync();
+        var error = check.StandardError.ReadToEndAsync();
+        await check.WaitForExitAsync().ConfigureAwait(false);
+        if (check.ExitCode != 0)
+        {
+            DeleteQuietly(file);
+            throw new InvalidOperationException($"Ядро отклонило конфигурацию (код {check.ExitCode}): {(await error + " " + await output).Trim()}".TrimEnd(' ', ':'));
         }
     }
 

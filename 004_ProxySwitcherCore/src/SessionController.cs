@@ -272,7 +272,16 @@ public sealed class SessionController : IAsyncDisposable
 
     private ProxyEndpoint Endpoint()
     {
-        lock (_gate) return _endpoint ?? throw new InvalidOperationException("Прокси не задан: вызовите ConfigureProxy.");
+        ProxyEndpoint endpoint;
+        lock (_gate) endpoint = _endpoint ?? throw new InvalidOperationException("Прокси не задан: вызовите ConfigureProxy.");
+        // sing-box and HttpClient speak SOCKS only in the clear: a ticked TLS box is refused rather than silently dropped.
+        if (endpoint.UseTls && endpoint.Protocol is ProxyProtocol.Socks5 or ProxyProtocol.Socks4)
+        {
+            const string message = "TLS до SOCKS-прокси ядро не поддерживает: снимите флажок TLS или выберите HTTPS.";
+            Status(message);
+            throw new UserVisibleException(message);
+        }
+        return endpoint;
     }
 
     private void StartOwnEngine(string configuration)

@@ -58,7 +58,16 @@ Console.WriteLine("INFO clash_api listening on " + controller);
 
 while (true)
 {
-    var context = await listener.GetContextAsync();
+    HttpListenerContext context;
+    try
+    {
+        context = await listener.GetContextAsync();
+    }
+    catch (HttpListenerException)
+    {
+        // A client that went away while its request was being accepted; the controller keeps serving.
+        continue;
+    }
     _ = Task.Run(() => Answer(context, secret));
 }
 

@@ -106,11 +106,10 @@ public class BrokerTests
                         await Task.Delay(100);
                     }
                 }
-                // The configuration holds the proxy's credentials: not left on disk.
-                Assert.Empty(Directory.GetFiles(Path.Combine(root.FullName, "broker")));
-
                 await server.DisposeAsync();
                 await run.WaitAsync(Wait);
+                // The configuration holds the proxy's credentials: not left on disk once the session ends.
+                Assert.Empty(Directory.GetFiles(Path.Combine(root.FullName, "broker")));
                 await client.DisposeAsync();
             }
             using var probe = new TcpClient();
