@@ -140,8 +140,8 @@ public static partial class ConfigBuilder
         {
             ["type"] = "tun",
             ["tag"] = "tun-in",
-            // The tun device's own private addresses (IPv4 and IPv6, so neither family passes around it).
-            ["address"] = new JsonArray("172.19.0.1/30", "fdfe:dcba:9876::1/126"),
+            // IPv4 only: as the window says, IPv6 stays outside the application.
+            ["address"] = new JsonArray("172.19.0.1/30"),
             ["auto_route"] = true,
             ["strict_route"] = true,
             ["stack"] = "mixed",
