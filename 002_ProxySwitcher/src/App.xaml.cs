@@ -116,7 +116,7 @@ public partial class App : Application
     /// <summary>Writes the hand-off for the root launcher, which swaps the release after the GUI exits.</summary>
     public async Task RequestPortableUpdateAsync(CancellationToken cancellationToken)
     {
-        await new PortableUserUpdateTransaction(PortableRoot ?? throw new InvalidOperationException())
+        await new PortableUserUpdateTransaction(PortableRoot!)
             .RequestHandoffAsync(cancellationToken);
         PortableUpdateHandoffPending = true;
     }

@@ -57,7 +57,7 @@ public partial class MainWindow
     private void OnAutoConnectChanged(object sender, RoutedEventArgs e)
     {
         // Loading the saved value, a layout check or an isolated window without a store saves nothing.
-        if (_loadingStartup || !_autoConnectInitialized || AutoConnectInput is null)
+        if (_loadingStartup || !_autoConnectInitialized)
             return;
         bool enabled = AutoConnectInput.IsChecked == true;
         try
@@ -105,7 +105,7 @@ public partial class MainWindow
         Diagnostics?.Write("autoconnect.state", text);
         Dispatcher.BeginInvoke(() =>
         {
-            if (!_disposed && AutoConnectStatusText is not null)
+            if (!_disposed)
                 AutoConnectStatusText.Text = text;
         });
     }
@@ -326,10 +326,7 @@ public partial class MainWindow
     private void SetLegacyCleanupBusy(bool busy, string message)
     {
         _cleaningLegacyInstall = busy;
-        if (CleanupLegacyButton is not null)
-            CleanupLegacyButton.IsEnabled = !busy;
-        if (LegacyCleanupStatusText is null)
-            return;
+        CleanupLegacyButton.IsEnabled = !busy;
         LegacyCleanupStatusText.Visibility = Visibility.Visible;
         LegacyCleanupStatusText.Text = message;
         LegacyCleanupStatusText.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");

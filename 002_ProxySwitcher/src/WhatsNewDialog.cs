@@ -38,7 +38,7 @@ internal sealed class WhatsNewDialog : Window
     }
 
     private static string Describe(Version version)
-        => ReleaseChangelog.TryResolvePublicVersion(version, out string display) && !string.IsNullOrWhiteSpace(display)
+        => ReleaseChangelog.TryResolvePublicVersion(version, out string display)
             ? display
             : AppVersionInfo.FormatForDisplay(version);
 }

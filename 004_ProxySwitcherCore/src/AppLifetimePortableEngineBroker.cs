@@ -53,9 +53,8 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
     /// <param name="diagnostics">Where launch and failures are logged.</param>
     /// <param name="expectedReleaseSha256">SHA-256 (hex) of the installed release.json when known; the broker's hello
     /// must carry the same digest.</param>
-    public AppLifetimePortableEngineBroker(string brokerPath, DiagnosticLog? diagnostics, string? expectedReleaseSha256 = null)
+    public AppLifetimePortableEngineBroker(string brokerPath, DiagnosticLog? diagnostics, string? expectedReleaseSha256)
     {
-        ArgumentException.ThrowIfNullOrEmpty(brokerPath);
         _brokerPath = Path.GetFullPath(brokerPath);
         _diagnostics = diagnostics;
         _expectedManifestDigest = string.IsNullOrEmpty(expectedReleaseSha256) ? null : Convert.FromHexString(expectedReleaseSha256);
@@ -75,9 +74,9 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
     public bool IsEngineRunning => _engineRunning;
 
     /// <summary>Launches the broker elevated and completes the hello/ready exchange.</summary>
-    public async Task<bool> StartAsync(CancellationToken cancellationToken = default)
+    public async Task<bool> StartAsync()
     {
-        await _startGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _startGate.WaitAsync().ConfigureAwait(false);
         try
         {
             if (IsReady)
@@ -87,7 +86,7 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
             ReleaseBroker();
             _process?.Dispose();
             _process = null;
-            return await LaunchAsync(cancellationToken).ConfigureAwait(false);
+            return await LaunchAsync().ConfigureAwait(false);
         }
         finally
         {
@@ -209,7 +208,7 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
         return ((int)brokerProcessId, brokerStart);
     }
 
-    private async Task<bool> LaunchAsync(CancellationToken cancellationToken)
+    private async Task<bool> LaunchAsync()
     {
         var token = RandomNumberGenerator.GetBytes(32);
         var tokenText = Convert.ToHexStringLower(token);
@@ -254,8 +253,7 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
         _process = process;
         SetState(AppLifetimeBrokerState.Connecting, PhaseConnect, null);
 
-        using var connectWait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        connectWait.CancelAfter(ConnectTimeout);
+        using var connectWait = new CancellationTokenSource(ConnectTimeout);
         try
         {
             // Inside the try: a shutdown while the prompt was open has disposed the pipe.
@@ -265,8 +263,7 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
             if (!connect.IsCompletedSuccessfully)
                 throw new IOException("The broker did not connect.");
             _phase = PhaseHandshake;
-            using var handshakeWait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            handshakeWait.CancelAfter(HandshakeTimeout);
+            using var handshakeWait = new CancellationTokenSource(HandshakeTimeout);
             // A broker that exits closes the pipe, which ends the read.
             var (brokerProcessId, brokerStart) = await CompleteHandshakeAsync(pipe, token, Environment.ProcessId, identity,
                 sessionId, _expectedManifestDigest, handshakeWait.Token).ConfigureAwait(false);

@@ -32,8 +32,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
     /// <param name="parentProcessId">The GUI's process id.</param>
     public BrokerSessionHost(NamedPipeClientStream pipe, string appDirectory, string enginePath, string packageRoot, int parentProcessId)
     {
-        _pipe = pipe ?? throw new ArgumentNullException(nameof(pipe));
-        ArgumentException.ThrowIfNullOrEmpty(appDirectory);
+        _pipe = pipe;
         _enginePath = enginePath;
         _workDirectory = Path.Combine(packageRoot, "broker");
         _parentProcessId = parentProcessId;

@@ -18,8 +18,6 @@ public static partial class ConfigBuilder
     /// <summary>The sing-box configuration of a session; <paramref name="clashSecret"/> guards clash_api on <paramref name="clashAddress"/>.</summary>
     public static string Build(AppSettings settings, ProxyEndpoint endpoint, string username, string password, string clashAddress, string clashSecret)
     {
-        ArgumentNullException.ThrowIfNull(settings);
-        ArgumentNullException.ThrowIfNull(endpoint);
         var domains = new List<string>(settings.Domains);
         var executables = new List<string>(settings.ProxyApplications);
         if (settings.TelegramEnabled)
@@ -66,7 +64,6 @@ public static partial class ConfigBuilder
     /// <summary>The offline guard's configuration: guarded presets refused, everything else direct.</summary>
     public static string BuildGuard(AppSettings guardedSettings)
     {
-        ArgumentNullException.ThrowIfNull(guardedSettings);
         var domains = new List<string>();
         var executables = new List<string>();
         foreach (var id in guardedSettings.GuardedPresets.Distinct(StringComparer.Ordinal))

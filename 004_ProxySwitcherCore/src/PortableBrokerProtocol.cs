@@ -42,10 +42,6 @@ public static class PortableBrokerProtocol
 
     public static async Task WriteAsync(Stream pipe, int type, int requestId, ReadOnlyMemory<byte> payload, CancellationToken cancellationToken)
     {
-        if (type <= 0 || requestId < 0)
-            throw new ArgumentOutOfRangeException(nameof(type));
-        if (payload.Length > MaxPayloadLength)
-            throw new ArgumentException("The frame is too large.", nameof(payload));
         // Header and payload go out in one write so a frame never interleaves with another writer's.
         var frame = new byte[HeaderLength + payload.Length];
         BinaryPrimitives.WriteInt32LittleEndian(frame, payload.Length);

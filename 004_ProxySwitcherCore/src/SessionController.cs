@@ -100,8 +100,6 @@ public sealed class SessionController : IAsyncDisposable
     public async Task ConnectAsync(AppSettings settings, string username, string password, CancellationToken cancellationToken)
     {
         var endpoint = Endpoint();
-        if (IsRunning)
-            throw new InvalidOperationException("Сеанс уже запущен.");
         var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         RegisterSecret(password);
         RegisterSecret(secret);

@@ -9,14 +9,12 @@ namespace ProxySwitcher.Core;
 public sealed class UpdateStatusSession : IDisposable
 {
     private readonly string _path;
-    private readonly string _root;
     private readonly Version _version;
     private bool _armed;
     private bool _closed;
 
     private UpdateStatusSession(string root, Version version)
     {
-        _root = root;
         _version = version;
         _path = Path.Combine(root, PortableUserUpdateTransaction.PendingFolder, PortableUserUpdateTransaction.StatusFile);
     }
@@ -33,10 +31,6 @@ public sealed class UpdateStatusSession : IDisposable
     /// <summary>Arms the status for <paramref name="attempt"/>; the hand-off that follows carries the same attempt.</summary>
     public async Task ArmAsync(string? portableRoot, StartupUpdateAttempt attempt, CancellationToken cancellationToken)
     {
-        ObjectDisposedException.ThrowIf(_closed, this);
-        if (portableRoot is not null && Path.GetFullPath(portableRoot) != _root)
-            throw new ArgumentException("The status session belongs to another package root.", nameof(portableRoot));
-        if (attempt.Version != _version) throw new ArgumentException("The attempt is for another version.", nameof(attempt));
         await PortableUserUpdateTransaction.WriteJsonAsync(_path, new { state = "armed", version = _version.ToString(3), id = attempt.Id }, cancellationToken).ConfigureAwait(false);
         _armed = true;
     }

@@ -4,6 +4,4 @@ namespace ProxySwitcher.Core;
 public static class ZipUpdateChannel
 {
     public static UpdateConfiguration CreateConfiguration() => UpdateChannel.CreateConfiguration();
-
-    public static UpdateConfiguration CreateConfiguration(string directory) => UpdateChannel.CreateConfiguration(directory);
 }

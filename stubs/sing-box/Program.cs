@@ -17,9 +17,6 @@ JsonObject config;
 try
 {
     config = JsonNode.Parse(File.ReadAllText(args[2])) as JsonObject ?? throw new JsonException("the configuration is not a JSON object");
-    foreach (var list in new[] { "inbounds", "outbounds" })
-        if (config[list] is { } node && node is not JsonArray)
-            throw new JsonException(list + " is not a list");
 }
 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 {
@@ -42,9 +39,6 @@ if (string.IsNullOrEmpty(controller))
 
 using var listener = new HttpListener();
 listener.Prefixes.Add("http://" + controller + "/");
-// Requests naming the loopback address as "localhost" reach the same controller.
-if (controller.StartsWith("127.0.0.1:", StringComparison.Ordinal))
-    listener.Prefixes.Add("http://localhost" + controller["127.0.0.1".Length..] + "/");
 try
 {
     listener.Start();
@@ -97,10 +91,9 @@ static (int Status, string Body) Route(HttpListenerRequest request, string secre
     // clash_api refuses a request without "Authorization: Bearer <secret>" when a secret is set.
     if (secret.Length > 0 && request.Headers["Authorization"] != "Bearer " + secret)
         return (401, """{"message":"Unauthorized"}""");
-    var path = request.Url?.AbsolutePath.TrimEnd('/') ?? "";
+    var path = request.Url!.AbsolutePath;
     return (request.HttpMethod, path) switch
     {
-        ("GET", "") => (200, """{"hello":"clash"}"""),
         ("GET", "/version") => (200, """{"version":"sing-box stand-in","premium":true,"meta":true}"""),
         ("GET", "/connections") => (200, """{"downloadTotal":0,"uploadTotal":0,"connections":[],"memory":0}"""),
         _ => (404, """{"message":"Resource not found"}"""),

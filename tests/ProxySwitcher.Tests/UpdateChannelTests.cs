@@ -74,7 +74,6 @@ public sealed class UpdateChannelTests : IDisposable
         Assert.Throws<InvalidDataException>(() => UpdateChannel.CreateConfiguration(_dir));
         var configuration = WriteConfiguration();
         Assert.Equal(_address, configuration.Address.AbsoluteUri);
-        Assert.Equal(_address, ZipUpdateChannel.CreateConfiguration(_dir).Address.AbsoluteUri);
 
         using var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384);
         var goodKey = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
