@@ -18,13 +18,10 @@ public sealed class PremiumFeatureState
     {
         if (portableRoot is null)
             return new() { Message = "Автозапуск доступен только в переносной версии ProxySwitcher." };
-        // The running release is <root>/releases/<version>/app; its engine lies in ../engine.
+        // The running release is <root>/releases/<version>/app (App found the root from it); its engine lies in ../engine.
         string app = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory));
         string release = Path.GetDirectoryName(app) ?? "";
-        string releases = Path.Combine(Path.GetFullPath(portableRoot), "releases");
-        bool complete = Path.GetFileName(app).Equals("app", StringComparison.OrdinalIgnoreCase)
-            && string.Equals(Path.GetDirectoryName(release), Path.TrimEndingDirectorySeparator(releases), StringComparison.OrdinalIgnoreCase)
-            && File.Exists(Path.Combine(app, "ProxySwitcher.Broker.exe"))
+        bool complete = File.Exists(Path.Combine(app, "ProxySwitcher.Broker.exe"))
             && File.Exists(Path.Combine(release, "engine", "sing-box.exe"));
         return new()
         {
