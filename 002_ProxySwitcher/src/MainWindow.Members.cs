@@ -322,6 +322,14 @@ public partial class MainWindow
         _ => "messengers"
     };
 
+    /// <summary>
+    /// Builds the country box's template while the window is built, before any profile's country is
+    /// shown. Built later, when the Proxies page first opens, the box would copy a saved country into
+    /// its new edit box outside ApplyCountryInput's guard, and OnCountrySearchChanged would take that
+    /// for typing: list filtered, selection cleared, profile marked as edited.
+    /// </summary>
+    private void OnCountryInputInitialized(object? sender, EventArgs e) => ((ComboBox)sender!).ApplyTemplate();
+
     /// <summary>Locks the legacy cleanup card while OnCleanupLegacyInstall runs and shows its progress.</summary>
     private void SetLegacyCleanupBusy(bool busy, string message)
     {
