@@ -58,6 +58,13 @@ public partial class App : Application
             // updates and geo lookup until the queued update has been dealt with.
             PortableActivationPending = true;
         }
+        // An unhandled failure still ends the app; it is first written to the log and, through the
+        // window, to the session's state snapshot.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            Diagnostics?.Exception("app.unhandled", args.Exception);
+            (MainWindow as MainWindow)?.ReportApplicationFailure();
+        };
         Diagnostics?.Write("app.start", PortableRoot is null ? "Запуск вне портативного пакета." : "Запуск из портативного пакета.");
 
         var window = new MainWindow();
