@@ -33,7 +33,7 @@ public sealed class ProfileStore
     private readonly object _gate = new();
 
     public ProfileStore(string? directory = null) =>
-        _directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProxySwitcher");
+        _directory = UiPreferencesStore.ResolveDirectory(directory);
 
     private string ProfilesPath => Path.Combine(_directory, "profiles.json");
     private string PasswordsFolder => Path.Combine(_directory, "passwords");
@@ -173,7 +173,7 @@ public sealed class ProfileStore
             var profile = state.Profiles.FirstOrDefault(x => x.Id == profileId)
                 ?? throw new UserVisibleException("Профиль не найден. Сохраните его и повторите экспорт.");
             var rules = state.RuleProfiles.First(x => x.Id == profile.RulesProfileId);
-            WriteFile(path, JsonSerializer.SerializeToUtf8Bytes(new ProfileFile { Format = ProfileFormat, Profile = CheckedProfile(profile), Rules = rules }, Json));
+            UiPreferencesStore.WriteAtomically(path, JsonSerializer.SerializeToUtf8Bytes(new ProfileFile { Format = ProfileFormat, Profile = CheckedProfile(profile), Rules = rules }, Json));
         }
     }
 
@@ -190,7 +190,7 @@ public sealed class ProfileStore
                 Profiles = state.Profiles.Select(CheckedProfile).ToList(),
                 RuleProfiles = state.RuleProfiles,
             };
-            WriteFile(path, JsonSerializer.SerializeToUtf8Bytes(backup, Json));
+            UiPreferencesStore.WriteAtomically(path, JsonSerializer.SerializeToUtf8Bytes(backup, Json));
         }
     }
 
@@ -403,19 +403,7 @@ public sealed class ProfileStore
         catch (JsonException) { throw new UserVisibleException(notOurFile); }
     }
 
-    private void WriteState(StoreState state)
-    {
-        Directory.CreateDirectory(_directory);
-        WriteFile(ProfilesPath, JsonSerializer.SerializeToUtf8Bytes(state, Json));
-    }
-
-    /// <summary>Writes beside the target and moves over it, so an interrupted write never leaves half a file.</summary>
-    private static void WriteFile(string path, byte[] content)
-    {
-        var temporary = path + ".tmp";
-        File.WriteAllBytes(temporary, content);
-        File.Move(temporary, path, overwrite: true);
-    }
+    private void WriteState(StoreState state) => UiPreferencesStore.WriteAtomically(ProfilesPath, JsonSerializer.SerializeToUtf8Bytes(state, Json));
 
     private bool TryProtectPassword(Guid profileId, string password)
     {
@@ -423,8 +411,7 @@ public sealed class ProfileStore
         byte[] protectedPassword;
         try { protectedPassword = ProtectedData.Protect(Encoding.UTF8.GetBytes(password), Entropy(profileId), DataProtectionScope.CurrentUser); }
         catch (CryptographicException) { return false; }
-        Directory.CreateDirectory(PasswordsFolder);
-        WriteFile(PasswordPath(profileId), protectedPassword);
+        UiPreferencesStore.WriteAtomically(PasswordPath(profileId), protectedPassword);
         return true;
     }
 

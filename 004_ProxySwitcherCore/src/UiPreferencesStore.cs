@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 
 namespace ProxySwitcher.Core;
@@ -40,11 +41,13 @@ public sealed class UiPreferencesStore
         => directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProxySwitcher");
 
     /// <summary>Writes through a temporary file so a crash never leaves half a file behind.</summary>
-    internal static void WriteAtomically(string path, string text)
+    internal static void WriteAtomically(string path, string text) => WriteAtomically(path, Encoding.UTF8.GetBytes(text));
+
+    internal static void WriteAtomically(string path, byte[] content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string temporary = path + ".tmp";
-        File.WriteAllText(temporary, text);
+        File.WriteAllBytes(temporary, content);
         File.Move(temporary, path, overwrite: true);
     }
 

@@ -5,7 +5,7 @@ public sealed class UpdatePackageCache
 {
     public UpdatePackageCache(string? directory = null)
     {
-        Directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProxySwitcher", "Updates");
+        Directory = directory ?? Path.Combine(UiPreferencesStore.ResolveDirectory(null), "Updates");
     }
 
     internal string Directory { get; }
