@@ -95,6 +95,19 @@ public abstract class ChannelUpdateMonitor : IUpdateMonitor, IDisposable
     /// <summary>What a check shows for an offered release newer than the running one.</summary>
     private protected virtual Task<UpdateObservation> NewerOfferedAsync(Version version) => Task.FromResult(UpdateObservation.Available(version));
 
+    /// <summary>Downloads the offered package into <paramref name="target"/>, publishing each new whole percent.</summary>
+    private protected Task DownloadWithProgressAsync(UpdateOffer offer, Stream target, UpdateObservation downloading, CancellationToken cancellationToken)
+    {
+        var shownPercent = 0;
+        return ChannelClient.DownloadAsync(_http, offer, target, received =>
+        {
+            var percent = offer.Length > 0 ? (int)Math.Min(100, received * 100 / offer.Length) : 100;
+            if (percent == shownPercent) return;
+            shownPercent = percent;
+            Publish(downloading with { DownloadedBytes = received, DownloadPercent = percent });
+        }, cancellationToken);
+    }
+
     private protected void Publish(UpdateObservation observation)
     {
         lock (_gate)

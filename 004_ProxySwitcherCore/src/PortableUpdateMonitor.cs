@@ -53,14 +53,7 @@ public sealed class PortableUpdateMonitor : ChannelUpdateMonitor, IPortableUpdat
                 // Beside the pending folder, so staging reads from the same drive; removed when closed.
                 await using var package = new FileStream(Path.Combine(transaction.Root, PortableUserUpdateTransaction.PendingFolder + ".download"),
                     FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose | FileOptions.Asynchronous);
-                var shownPercent = 0;
-                await ChannelClient.DownloadAsync(_http, offer, package, received =>
-                {
-                    var percent = offer.Length > 0 ? (int)Math.Min(100, received * 100 / offer.Length) : 100;
-                    if (percent == shownPercent) return;
-                    shownPercent = percent;
-                    Publish(downloading with { DownloadedBytes = received, DownloadPercent = percent });
-                }, cancellation.Token).ConfigureAwait(false);
+                await DownloadWithProgressAsync(offer, package, downloading, cancellation.Token).ConfigureAwait(false);
                 Publish(downloading with { Stage = UpdateStage.Verifying, DownloadedBytes = offer.Length, DownloadPercent = 100 });
                 await ChannelClient.VerifyAsync(package, offer.Length, offer.Sha256, cancellation.Token).ConfigureAwait(false);
                 package.Position = 0;

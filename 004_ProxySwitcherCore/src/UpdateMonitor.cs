@@ -39,14 +39,7 @@ public sealed class UpdateMonitor : ChannelUpdateMonitor
             path = cache.Prepare(offer.Version);
             await using (var target = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                var shownPercent = 0;
-                await ChannelClient.DownloadAsync(_http, offer, target, received =>
-                {
-                    var percent = offer.Length > 0 ? (int)Math.Min(100, received * 100 / offer.Length) : 100;
-                    if (percent == shownPercent) return;
-                    shownPercent = percent;
-                    Publish(downloading with { DownloadedBytes = received, DownloadPercent = percent });
-                }, cancellation.Token).ConfigureAwait(false);
+                await DownloadWithProgressAsync(offer, target, downloading, cancellation.Token).ConfigureAwait(false);
             }
             Publish(downloading with { Stage = UpdateStage.Verifying, DownloadedBytes = offer.Length, DownloadPercent = 100 });
             // The check reads through the handle that keeps the file locked, so the checked bytes are the ones launched.
