@@ -147,17 +147,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
         var file = Path.Combine(_workDirectory, guard ? "guard.json" : "session.json");
         await File.WriteAllTextAsync(file, configuration).ConfigureAwait(false);
         await CheckConfigurationAsync(file).ConfigureAwait(false);
-        var info = new ProcessStartInfo(_enginePath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = _workDirectory,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        info.ArgumentList.Add("run");
-        info.ArgumentList.Add("-c");
-        info.ArgumentList.Add(file);
+        var info = RuntimePaths.EngineStartInfo(_enginePath, "run", file);
         var output = new Queue<string>();
         var engine = new Process { StartInfo = info, EnableRaisingEvents = true };
         void Keep(object _, DataReceivedEventArgs e)
@@ -233,11 +223,7 @@ public sealed class BrokerSessionHost : IAsyncDisposable
     /// <summary>Runs `&lt;engine&gt; check -c FILE`, which refuses a bad configuration without starting anything.</summary>
     private async Task CheckConfigurationAsync(string file)
     {
-        var info = new ProcessStartInfo(_enginePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add("check");
-        info.ArgumentList.Add("-c");
-        info.ArgumentList.Add(file);
-        using var check = Process.Start(info) ?? throw new InvalidOperationException("Ядро не запущено.");
+        using var check = Process.Start(RuntimePaths.EngineStartInfo(_enginePath, "check", file)) ?? throw new InvalidOperationException("Ядро не запущено.");
         var output = check.StandardOutput.ReadToEndAsync();
         var error = check.StandardError.ReadToEndAsync();
         await check.WaitForExitAsync().ConfigureAwait(false);

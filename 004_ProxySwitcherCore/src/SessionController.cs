@@ -290,16 +290,7 @@ public sealed class SessionController : IAsyncDisposable
         var file = Path.Combine(directory, "config.json");
         File.WriteAllText(file, configuration);
         lock (_gate) _configDirectory = directory;
-        var start = new ProcessStartInfo(_enginePath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            WorkingDirectory = directory,
-        };
-        foreach (var argument in new[] { "run", "-c", file })
-            start.ArgumentList.Add(argument);
+        var start = RuntimePaths.EngineStartInfo(_enginePath, "run", file);
         var process = new Process { StartInfo = start, EnableRaisingEvents = true };
         process.OutputDataReceived += OnEngineOutput;
         process.ErrorDataReceived += OnEngineOutput;
