@@ -1,9 +1,5 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using ProxySwitcher.Core;
 
 namespace ProxySwitcher.Tests;
@@ -16,47 +12,25 @@ public sealed class PortableUpdateTests : IDisposable
     private readonly string _site = Directory.CreateTempSubdirectory("ps-site-").FullName;
     private readonly string _root = Directory.CreateTempSubdirectory("ps-root-").FullName;
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly HttpListener _server = new();
+    private readonly SignedChannel _server;
     private readonly UpdateConfiguration _configuration;
 
     public PortableUpdateTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _server.Prefixes.Add(address);
-        _server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_server.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _server.GetContextAsync(); } catch { return; }
-                var path = Path.Combine(_site, context.Request.Url!.AbsolutePath.TrimStart('/'));
-                if (File.Exists(path)) await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(path));
-                else context.Response.StatusCode = 404;
-                context.Response.Close();
-            }
-        });
-        _configuration = new UpdateConfiguration(new Uri(address), _key.ExportSubjectPublicKeyInfo());
+        _server = new SignedChannel(_site);
+        _configuration = new UpdateConfiguration(new Uri(_server.Url), _key.ExportSubjectPublicKeyInfo());
         File.WriteAllBytes(Path.Combine(_root, "bootstrap.json"), Manifest("1.0.0", Files));
     }
 
     public void Dispose()
     {
-        _server.Close();
+        _server.Dispose();
         _key.Dispose();
         Directory.Delete(_site, true);
         Directory.Delete(_root, true);
     }
 
-    private byte[] Sign(object payload)
-    {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
-        var signature = _key.SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return JsonSerializer.SerializeToUtf8Bytes(new { payload = Convert.ToBase64String(bytes), signature = Convert.ToBase64String(signature) });
-    }
+    private byte[] Sign(object payload) => SignedChannel.Sign(_key, payload);
 
     private static string Hex(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 

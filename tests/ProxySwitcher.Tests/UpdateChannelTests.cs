@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -11,43 +9,13 @@ public sealed class UpdateChannelTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ps-update-").FullName;
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly HttpListener _server = new();
-    private readonly string _address;
+    private readonly SignedChannel _server;
 
-    public UpdateChannelTests()
-    {
-        // A static file server on 127.0.0.1 serving the temp folder.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _address = $"http://127.0.0.1:{port}/channel/";
-        _server.Prefixes.Add(_address);
-        _server.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_server.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _server.GetContextAsync(); } catch { return; }
-            var path = Path.Combine(_dir, context.Request.Url!.AbsolutePath["/channel/".Length..]);
-            if (File.Exists(path))
-            {
-                var bytes = await File.ReadAllBytesAsync(path);
-                context.Response.ContentLength64 = bytes.Length;
-                await context.Response.OutputStream.WriteAsync(bytes);
-            }
-            else context.Response.StatusCode = 404;
-            context.Response.Close();
-        }
-    }
+    public UpdateChannelTests() => _server = new SignedChannel(_dir);
 
     public void Dispose()
     {
-        _server.Close();
+        _server.Dispose();
         _key.Dispose();
         Directory.Delete(_dir, true);
     }
@@ -55,15 +23,8 @@ public sealed class UpdateChannelTests : IDisposable
     private UpdateConfiguration WriteConfiguration()
     {
         File.WriteAllText(Path.Combine(_dir, "update-channel.json"),
-            JsonSerializer.Serialize(new { address = _address, publicKey = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()) }));
+            JsonSerializer.Serialize(new { address = _server.Url, publicKey = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo()) }));
         return UpdateChannel.CreateConfiguration(_dir);
-    }
-
-    private static byte[] Sign(ECDsa key, object payload, Func<byte[], byte[]>? alter = null)
-    {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(payload);
-        var signature = key.SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return JsonSerializer.SerializeToUtf8Bytes(new { payload = Convert.ToBase64String(alter?.Invoke(bytes) ?? bytes), signature = Convert.ToBase64String(signature) });
     }
 
     private static string Hex(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
@@ -73,11 +34,11 @@ public sealed class UpdateChannelTests : IDisposable
     {
         Assert.Throws<InvalidDataException>(() => UpdateChannel.CreateConfiguration(_dir));
         var configuration = WriteConfiguration();
-        Assert.Equal(_address, configuration.Address.AbsoluteUri);
+        Assert.Equal(_server.Url, configuration.Address.AbsoluteUri);
 
         using var p384 = ECDsa.Create(ECCurve.NamedCurves.nistP384);
         var goodKey = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
-        foreach (var (address, key) in new[] { ("ftp://127.0.0.1/", goodKey), (_address, Convert.ToBase64String(p384.ExportSubjectPublicKeyInfo())), (_address, "not base64"), ("channel/", goodKey) })
+        foreach (var (address, key) in new[] { ("ftp://127.0.0.1/", goodKey), (_server.Url, Convert.ToBase64String(p384.ExportSubjectPublicKeyInfo())), (_server.Url, "not base64"), ("channel/", goodKey) })
         {
             File.WriteAllText(Path.Combine(_dir, "update-channel.json"), JsonSerializer.Serialize(new { address, publicKey = key }));
             Assert.Throws<InvalidDataException>(() => UpdateChannel.CreateConfiguration(_dir));
@@ -92,12 +53,12 @@ public sealed class UpdateChannelTests : IDisposable
         var offer = new { version = "1.0.3", url = "setup.exe", length = 1, sha256 = Hex([1]) };
         var cases = new (byte[]? Document, UpdateStatus Status, UpdateFailureCode Code, int? Http)[]
         {
-            (Sign(_key, offer), UpdateStatus.Available, UpdateFailureCode.None, null),
-            (Sign(_key, offer with { version = "1.0.2" }), UpdateStatus.UpToDate, UpdateFailureCode.None, null),
-            (Sign(other, offer), UpdateStatus.Failed, UpdateFailureCode.InvalidSignature, null),
-            (Sign(_key, offer, b => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("1.0.3", "9.0.3"))), UpdateStatus.Failed, UpdateFailureCode.InvalidSignature, null),
-            (Sign(_key, new { version = "1.0.3", url = "setup.exe", length = 1, sha256 = "ABC" }), UpdateStatus.Failed, UpdateFailureCode.InvalidOffer, null),
-            (Sign(_key, new { offer.version, offer.url, offer.length, offer.sha256, expires = DateTimeOffset.UtcNow.AddDays(-1) }), UpdateStatus.Failed, UpdateFailureCode.OfferExpired, null),
+            (SignedChannel.Sign(_key, offer), UpdateStatus.Available, UpdateFailureCode.None, null),
+            (SignedChannel.Sign(_key, offer with { version = "1.0.2" }), UpdateStatus.UpToDate, UpdateFailureCode.None, null),
+            (SignedChannel.Sign(other, offer), UpdateStatus.Failed, UpdateFailureCode.InvalidSignature, null),
+            (SignedChannel.Sign(_key, offer, b => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("1.0.3", "9.0.3"))), UpdateStatus.Failed, UpdateFailureCode.InvalidSignature, null),
+            (SignedChannel.Sign(_key, new { version = "1.0.3", url = "setup.exe", length = 1, sha256 = "ABC" }), UpdateStatus.Failed, UpdateFailureCode.InvalidOffer, null),
+            (SignedChannel.Sign(_key, new { offer.version, offer.url, offer.length, offer.sha256, expires = DateTimeOffset.UtcNow.AddDays(-1) }), UpdateStatus.Failed, UpdateFailureCode.OfferExpired, null),
             (null, UpdateStatus.Failed, UpdateFailureCode.HttpError, 404),
         };
         foreach (var (document, status, code, http) in cases)
@@ -131,7 +92,7 @@ public sealed class UpdateChannelTests : IDisposable
             (installer.Length, Hex(installer), UpdateFailureCode.None),
         })
         {
-            File.WriteAllBytes(Path.Combine(_dir, "latest.json"), Sign(_key, new { version = "1.0.3", url = "setup.exe", length, sha256 }));
+            File.WriteAllBytes(Path.Combine(_dir, "latest.json"), SignedChannel.Sign(_key, new { version = "1.0.3", url = "setup.exe", length, sha256 }));
             using var monitor = new UpdateMonitor(new Version(1, 0, 2), configuration);
             var stages = new List<UpdateStage>();
             monitor.Changed += () => stages.Add(monitor.Observation.Stage);
@@ -164,16 +125,16 @@ public sealed class UpdateChannelTests : IDisposable
         var configuration = WriteConfiguration();
         var launcher = Hex([7]);
         object Release(string path) => new { version = "1.0.2", launcherLength = 411136, launcherSha256 = launcher, files = new[] { new { path, length = 5, sha256 = Hex([5]) } } };
-        var offer = ZipReleaseManifest.VerifyInstalled(Sign(_key, Release("app/ProxySwitcher.exe")), configuration);
+        var offer = ZipReleaseManifest.VerifyInstalled(SignedChannel.Sign(_key, Release("app/ProxySwitcher.exe")), configuration);
         Assert.Equal(("1.0.2", 411136L, launcher), (offer.Version.ToString(3), offer.LauncherLength, offer.LauncherSha256));
         Assert.Equal(new ZipReleaseFile("app/ProxySwitcher.exe", 5, Hex([5])), Assert.Single(offer.Files));
 
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Assert.Throws<CryptographicException>(() => ZipReleaseManifest.VerifyInstalled(Sign(other, Release("app/ProxySwitcher.exe")), configuration));
+        Assert.Throws<CryptographicException>(() => ZipReleaseManifest.VerifyInstalled(SignedChannel.Sign(other, Release("app/ProxySwitcher.exe")), configuration));
         Assert.Throws<CryptographicException>(() => ZipReleaseManifest.VerifyInstalled(
-            Sign(_key, Release("app/ProxySwitcher.exe"), b => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("411136", "411137"))), configuration));
+            SignedChannel.Sign(_key, Release("app/ProxySwitcher.exe"), b => Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(b).Replace("411136", "411137"))), configuration));
         foreach (var path in new[] { "../app/ProxySwitcher.exe", "/app/x.exe", @"app\x.exe", "C:/x.exe", "app//x.exe" })
-            Assert.Throws<InvalidDataException>(() => ZipReleaseManifest.VerifyInstalled(Sign(_key, Release(path)), configuration));
+            Assert.Throws<InvalidDataException>(() => ZipReleaseManifest.VerifyInstalled(SignedChannel.Sign(_key, Release(path)), configuration));
         Assert.Throws<InvalidDataException>(() => ZipReleaseManifest.VerifyInstalled("{}"u8.ToArray(), configuration));
     }
 
