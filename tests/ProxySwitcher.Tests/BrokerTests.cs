@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.IO.Pipes;
-using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -79,10 +78,7 @@ public class BrokerTests
         try
         {
             var (server, client) = await PipePairAsync();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Peer.FreePort();
             Task run;
             await using (var host = new BrokerSessionHost(client, root.FullName, SingBoxStandIn.EnginePath, root.FullName, Environment.ProcessId))
             {
