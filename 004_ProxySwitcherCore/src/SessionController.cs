@@ -89,10 +89,10 @@ public sealed class SessionController : IAsyncDisposable
         Status(probe.Outcome switch
         {
             ProbeOutcome.Ok => $"Проверка пройдена: прокси {endpoint} отвечает{tls}, {login}." + (probe.Address is null ? "" : " Адрес выхода: " + probe.Address + "."),
-            ProbeOutcome.TargetFailed => $"Прокси {endpoint} отвечает{tls}, {login}, но проверочный адрес не ответил ({probe.Reason}).",
+            ProbeOutcome.TargetFailed => $"Проверка не удалась: прокси {endpoint} отвечает{tls}, {login}, но проверочный адрес не ответил ({probe.Reason}).",
             ProbeOutcome.LoginRefused => $"Прокси {endpoint} отвечает{tls}, но отклонил логин или пароль. Проверьте реквизиты.",
-            ProbeOutcome.TlsFailed => $"Прокси {endpoint}: TLS-соединение не установлено ({probe.Reason}). Проверьте, включён ли TLS на сервере.",
-            _ => $"Прокси {endpoint} недоступен ({probe.Reason}). Проверьте адрес, порт и протокол.",
+            ProbeOutcome.TlsFailed => $"Проверка не удалась: TLS-соединение с прокси {endpoint} не установлено ({probe.Reason}). Проверьте, включён ли TLS на сервере.",
+            _ => $"Проверка не удалась: прокси {endpoint} недоступен ({probe.Reason}). Проверьте адрес, порт и протокол.",
         });
     }
 
@@ -275,7 +275,7 @@ public sealed class SessionController : IAsyncDisposable
         // sing-box and HttpClient speak SOCKS only in the clear: a ticked TLS box is refused rather than silently dropped.
         if (endpoint.UseTls && endpoint.Protocol is ProxyProtocol.Socks5 or ProxyProtocol.Socks4)
         {
-            const string message = "TLS до SOCKS-прокси ядро не поддерживает: снимите флажок TLS или выберите HTTPS.";
+            const string message = "TLS до SOCKS-прокси ядро не поддерживает, запрос отклонён: снимите флажок TLS или выберите HTTPS.";
             Status(message);
             throw new UserVisibleException(message);
         }
@@ -302,7 +302,7 @@ public sealed class SessionController : IAsyncDisposable
         catch (Win32Exception error)
         {
             process.Dispose();
-            throw new UserVisibleException($"Ядро не запускается ({error.Message}): {_enginePath}");
+            throw new UserVisibleException($"Не удалось запустить ядро ({error.Message}): {_enginePath}");
         }
         lock (_gate) _engine = process;
         process.BeginOutputReadLine();
@@ -406,7 +406,7 @@ public sealed class SessionController : IAsyncDisposable
                 await Task.Delay(100, cancellationToken); // lets the last output line arrive
                 string? lastLine;
                 lock (_gate) lastLine = _lastEngineLine;
-                throw new UserVisibleException($"Ядро завершилось при запуске ({exited})" + (lastLine is null ? "." : ": " + lastLine));
+                throw new UserVisibleException($"Не удалось запустить ядро: оно завершилось при запуске ({exited})" + (lastLine is null ? "." : ": " + lastLine));
             }
             try
             {
@@ -422,7 +422,7 @@ public sealed class SessionController : IAsyncDisposable
                 // Not listening yet.
             }
             if (elapsed.Elapsed > StartupTimeout)
-                throw new UserVisibleException($"Ядро не ответило за {StartupTimeout.TotalSeconds:0} секунд. Проверьте журнал и подключитесь снова.");
+                throw new UserVisibleException($"Не удалось запустить ядро: оно не ответило за {StartupTimeout.TotalSeconds:0} секунд. Проверьте журнал и подключитесь снова.");
             await Task.Delay(200, cancellationToken);
         }
     }

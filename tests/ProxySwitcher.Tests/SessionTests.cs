@@ -57,7 +57,7 @@ public sealed class SessionTests
         broken.StatusChanged += statuses.Add;
         broken.ConfigureProxy(ProxyEndpoint.Create("127.0.0.1", proxy.Port, ProxyProtocol.Http, false));
         await Assert.ThrowsAsync<UserVisibleException>(() => broken.ConnectAsync(Settings, "user", "right", CancellationToken.None));
-        Assert.StartsWith("Ядро завершилось при запуске (код 1)", statuses[^1]);
+        Assert.StartsWith("Не удалось запустить ядро: оно завершилось при запуске (код 1)", statuses[^1]);
         Assert.False(broken.IsRunning);
     }
 
@@ -75,8 +75,8 @@ public sealed class SessionTests
             (ProxyProtocol.Http, http.Port, "right", passed), (ProxyProtocol.Http, http.Port, "wrong", refused),
             (ProxyProtocol.Socks5, socks.Port, "right", passed), (ProxyProtocol.Socks5, socks.Port, "wrong", refused),
             // microsocks speaks no TLS, so an HTTPS proxy's handshake fails there.
-            (ProxyProtocol.Https, socks.Port, "right", "Прокси 127.0.0.1:{0}: TLS-соединение не установлено"),
-            (ProxyProtocol.Http, Peer.FreePort(), "right", "Прокси 127.0.0.1:{0} недоступен"),
+            (ProxyProtocol.Https, socks.Port, "right", "Проверка не удалась: TLS-соединение с прокси 127.0.0.1:{0} не установлено"),
+            (ProxyProtocol.Http, Peer.FreePort(), "right", "Проверка не удалась: прокси 127.0.0.1:{0} недоступен"),
         };
         foreach (var (protocol, port, password, expected) in cases)
         {
