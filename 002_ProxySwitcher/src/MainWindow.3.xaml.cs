@@ -228,8 +228,8 @@ public partial class MainWindow
         {
             var profile = _profiles!.CreateDraft("Новый профиль");
             _profiles.SetActive(profile.Id);
-            LoadProfiles(profile.Id);
-            StatusText.Text = "Создан новый профиль. Укажите название, сервер и реквизиты; настройте правила.";
+            if (LoadProfiles(profile.Id))
+                StatusText.Text = "Создан новый профиль. Укажите название, сервер и реквизиты; настройте правила.";
         }
         catch (Exception ex)
         {
@@ -245,8 +245,8 @@ public partial class MainWindow
         {
             _profiles!.Delete(_profile.Id);
             // No id is passed, so the active or first remaining profile is shown.
-            LoadProfiles();
-            StatusText.Text = "Профиль и сохранённый пароль удалены. Если профилей больше не осталось, открыт пустой профиль для настройки.";
+            if (LoadProfiles())
+                StatusText.Text = "Профиль и сохранённый пароль удалены. Если профилей больше не осталось, открыт пустой профиль для настройки.";
         }
         catch (Exception ex)
         {
@@ -263,8 +263,8 @@ public partial class MainWindow
         {
             var profile = _profiles!.ImportFile(dialog.FileName);
             _profiles.SetActive(profile.Id);
-            LoadProfiles(profile.Id);
-            StatusText.Text = "Профиль импортирован. Введите логин и пароль; подключение не запускалось.";
+            if (LoadProfiles(profile.Id))
+                StatusText.Text = "Профиль импортирован. Введите логин и пароль; подключение не запускалось.";
         }
         catch (Exception ex)
         {

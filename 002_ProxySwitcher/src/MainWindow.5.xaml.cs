@@ -347,10 +347,9 @@ public partial class MainWindow : Window
 
             if (autoSave && _profiles is not null)
             {
-                // The result of the save is not checked here, and the status message below
-                // replaces the one the save shows.
-                SaveRuleInputs(allowEmpty: true);
-                StatusText.Text = $"Программа «{normalized}» добавлена в правила и сохранена.";
+                // A failed save keeps the message the save shows.
+                if (SaveRuleInputs(allowEmpty: true))
+                    StatusText.Text = $"Программа «{normalized}» добавлена в правила и сохранена.";
             }
             else
             {
@@ -396,8 +395,8 @@ public partial class MainWindow : Window
 
             if (autoSave && _profiles is not null)
             {
-                SaveRuleInputs(allowEmpty: true);
-                StatusText.Text = $"Сайт «{normalized}» добавлен в правила и сохранён.";
+                if (SaveRuleInputs(allowEmpty: true))
+                    StatusText.Text = $"Сайт «{normalized}» добавлен в правила и сохранён.";
             }
             else
             {

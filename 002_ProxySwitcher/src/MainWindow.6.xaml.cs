@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         if (!CanEditProfile() || _profiles is null) return;
         // Pending profile and rule edits are saved first so the backup matches what the user sees.
         // If either save fails, the export is abandoned.
-        if (_dirty && TryReadSettings(out AppSettings pendingSettings) && !SaveProfile(pendingSettings)) return;
+        if (_dirty && !(TryReadSettings(out AppSettings pendingSettings) && SaveProfile(pendingSettings))) return;
         if (_rulesDirty && !SaveRuleInputs(true)) return;
         var dialog = new SaveFileDialog
         {
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         try
         {
             ProfileCollection restored = _profiles.ImportBackupFile(filePath);
-            LoadProfiles(restored.ActiveProfileId);
+            if (!LoadProfiles(restored.ActiveProfileId)) return false;
             ShowBackupNotice($"Восстановлено профилей: {restored.Profiles.Count}, наборов правил: {restored.RuleProfiles.Count}.", isError: false);
             StatusText.Text = "Резервная копия восстановлена. При необходимости укажите пароли прокси.";
             return true;
@@ -274,9 +274,21 @@ public partial class MainWindow : Window
         // state, and shutdown are all ignored.
         if (_loadingAutoStart || _autoStartBusy || _updateAction || !_autoStartCanChange || _closing || _disposed || !AutoStartInput.IsChecked.HasValue) return;
         // Auto-connect is cancelled and awaited before the auto-start setting is changed.
-        await CancelAndWaitAutoConnectAsync();
-        _autoStartOperation = ChangeAutoStartAsync(AutoStartInput.IsChecked == true);
-        await _autoStartOperation;
+        // _autoStartBusy is raised before that first await, so a second toggle meanwhile returns
+        // at the guard above; ChangeAutoStartAsync keeps it raised while it writes.
+        _autoStartBusy = true;
+        RefreshAutoStartControls();
+        try
+        {
+            await CancelAndWaitAutoConnectAsync();
+            _autoStartOperation = ChangeAutoStartAsync(AutoStartInput.IsChecked == true);
+            await _autoStartOperation;
+        }
+        finally
+        {
+            _autoStartBusy = false;
+            RefreshAutoStartControls();
+        }
     }
 
     private async Task RefreshAutoStartAsync()

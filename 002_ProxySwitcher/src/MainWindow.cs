@@ -46,9 +46,9 @@ public partial class MainWindow
         }
 
         var connected = _session?.IsRunning ?? false;
-        // The phase advances by 0.028 per tick and wraps at 1000 so the double stays small and Sin
-        // and modulo keep their precision.
-        _heroPhase = (_heroPhase + 0.028) % 1000.0;
+        // The phase advances by 0.028 per tick and is not wrapped: no wrap point is a whole period
+        // of every animation below, and a double keeps Sin and modulo precise for years of ticks.
+        _heroPhase += 0.028;
 
         // When the app is idle and disconnected, neither branch runs, so the orbit and glow keep
         // the values last set.
