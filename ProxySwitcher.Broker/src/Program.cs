@@ -42,17 +42,17 @@ internal static class Program
         // spaces or separators, and both numbers must be positive.
         if (args.Length != 4 ||
             args[0] != "--broker" ||
-            !int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out var processId) ||
-            processId <= 0 ||
-            !long.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out var identityLength) ||
-            identityLength <= 0 ||
+            !int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out var parentProcessId) ||
+            parentProcessId <= 0 ||
+            !long.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out var parentIdentity) ||
+            parentIdentity <= 0 ||
             !PortableBrokerProtocol.IsHexToken(args[3]))
             return ExitInvocation;
         var launchToken = args[3];
         var tokenBytes = Convert.FromHexString(launchToken);
-        var implementation = Environment.ProcessPath ?? "";
+        var brokerPath = Environment.ProcessPath ?? "";
         // The broker only runs when its own image file has this name, compared case-insensitively.
-        if (!Path.GetFileName(implementation).Equals("ProxySwitcher.Broker.exe", StringComparison.OrdinalIgnoreCase))
+        if (!Path.GetFileName(brokerPath).Equals("ProxySwitcher.Broker.exe", StringComparison.OrdinalIgnoreCase))
             return ExitInvocation;
 
         var currentProcessId = Environment.ProcessId;
@@ -66,7 +66,7 @@ internal static class Program
             // lease below is disposed at the end of this block, so it only confirms the current
             // process's own identity here.
             currentSessionId = checked((uint)currentProcess.SessionId);
-            using var currentLease = PortableProcessIdentity.Require(currentProcessId, currentStartTime, implementation, true);
+            using var currentLease = PortableProcessIdentity.Require(currentProcessId, currentStartTime, brokerPath, true);
         }
         catch
         {
@@ -77,20 +77,20 @@ internal static class Program
         string? releaseDirectory;
         string? packageRoot;
         string hostPath;
-        string engine;
+        string enginePath;
         byte[] releaseManifestDigest;
         try
         {
             // Expected layout: <packageRoot>/releases/<version>/app/ProxySwitcher.Broker.exe. Any
             // other shape fails as ExitRelease.
-            appDirectory = Path.GetDirectoryName(Path.GetFullPath(implementation));
+            appDirectory = Path.GetDirectoryName(Path.GetFullPath(brokerPath));
             if (appDirectory == null) throw new IOException();
             if (!Path.GetFileName(appDirectory).Equals("app", StringComparison.OrdinalIgnoreCase)) throw new IOException();
             releaseDirectory = Path.GetDirectoryName(appDirectory);
             if (releaseDirectory == null) throw new IOException();
-            var versionDirectory = Path.GetDirectoryName(releaseDirectory) ?? throw new IOException();
-            if (!Path.GetFileName(versionDirectory).Equals("releases", StringComparison.OrdinalIgnoreCase)) throw new IOException();
-            packageRoot = Path.GetDirectoryName(versionDirectory);
+            var releasesDirectory = Path.GetDirectoryName(releaseDirectory) ?? throw new IOException();
+            if (!Path.GetFileName(releasesDirectory).Equals("releases", StringComparison.OrdinalIgnoreCase)) throw new IOException();
+            packageRoot = Path.GetDirectoryName(releasesDirectory);
             if (packageRoot == null) throw new IOException();
             ZipArchivePolicy.VerifyLocalRoot(packageRoot);
             var updateConfiguration = ZipUpdateChannel.CreateConfiguration();
@@ -109,10 +109,10 @@ internal static class Program
                 throw new IOException();
             VerifyPinnedFile(Path.Combine(packageRoot, "ProxySwitcher.exe"), 411136L, "44972ceb1bed33041cbc5db1875db5b7a10bb28a5f3b76b253836d77dfc36768");
             hostPath = Path.Combine(appDirectory, "ProxySwitcher.exe");
-            engine = Path.Combine(releaseDirectory, "engine", "sing-box.exe");
+            enginePath = Path.Combine(releaseDirectory, "engine", "sing-box.exe");
             VerifyManifestEntry(manifest, "app/ProxySwitcher.exe", hostPath);
-            VerifyManifestEntry(manifest, "app/ProxySwitcher.Broker.exe", implementation);
-            VerifyManifestEntry(manifest, "engine/sing-box.exe", engine);
+            VerifyManifestEntry(manifest, "app/ProxySwitcher.Broker.exe", brokerPath);
+            VerifyManifestEntry(manifest, "engine/sing-box.exe", enginePath);
             // The digest covers the manifest bytes exactly as read. It is sent in the handshake.
             releaseManifestDigest = SHA256.HashData(manifestBytes);
             updateConfiguration = null;
@@ -124,12 +124,12 @@ internal static class Program
             return ExitRelease;
         }
 
-        IDisposable? implementationLease = null;
+        IDisposable? parentLease = null;
         NamedPipeClientStream? pipe = null;
         try
         {
             // This lease on the parent lives for the whole session through sessionLease.
-            implementationLease = PortableProcessIdentity.Require(processId, identityLength, hostPath, false);
+            parentLease = PortableProcessIdentity.Require(parentProcessId, parentIdentity, hostPath, false);
             // At Identification level the server can identify this client but cannot impersonate
             // it.
             pipe = new NamedPipeClientStream(".", "ProxySwitcher.Broker." + launchToken, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
@@ -137,43 +137,43 @@ internal static class Program
             await pipe.ConnectAsync(connectTimeout.Token).ConfigureAwait(false);
             // A matching pipe name alone is not enough. The server end must belong to the parent
             // id passed on the command line.
-            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var peerProcessId) || peerProcessId != processId)
+            if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var peerProcessId) || peerProcessId != parentProcessId)
                 throw new IOException();
         }
         catch
         {
             pipe?.Dispose();
-            implementationLease?.Dispose();
+            parentLease?.Dispose();
             return ExitPeer;
         }
 
         // On success, ownership of the lease and the pipe moves to these using scopes.
-        using var sessionLease = implementationLease;
+        using var sessionLease = parentLease;
         await using (pipe)
         {
             try
             {
                 // Hello layout (96 bytes): 0 own pid, 4 start FILETIME, 12 session id, 16 token,
-                // 48 manifest digest, 80 parent pid, 84 parent identity length, 92 zero.
-                var memory = new byte[96];
-                BinaryPrimitives.WriteUInt32LittleEndian(memory, unchecked((uint)currentProcessId));
-                BinaryPrimitives.WriteInt64LittleEndian(memory.AsSpan(4), currentStartTime);
-                BinaryPrimitives.WriteUInt32LittleEndian(memory.AsSpan(12), currentSessionId);
-                tokenBytes.CopyTo(memory.AsSpan(16, 32));
-                releaseManifestDigest.CopyTo(memory.AsSpan(48, 32));
-                BinaryPrimitives.WriteUInt32LittleEndian(memory.AsSpan(80), unchecked((uint)processId));
-                BinaryPrimitives.WriteInt64LittleEndian(memory.AsSpan(84), identityLength);
+                // 48 manifest digest, 80 parent pid, 84 parent identity, 92 zero.
+                var hello = new byte[96];
+                BinaryPrimitives.WriteUInt32LittleEndian(hello, unchecked((uint)currentProcessId));
+                BinaryPrimitives.WriteInt64LittleEndian(hello.AsSpan(4), currentStartTime);
+                BinaryPrimitives.WriteUInt32LittleEndian(hello.AsSpan(12), currentSessionId);
+                tokenBytes.CopyTo(hello.AsSpan(16, 32));
+                releaseManifestDigest.CopyTo(hello.AsSpan(48, 32));
+                BinaryPrimitives.WriteUInt32LittleEndian(hello.AsSpan(80), unchecked((uint)parentProcessId));
+                BinaryPrimitives.WriteInt64LittleEndian(hello.AsSpan(84), parentIdentity);
                 // Sending the hello and reading the reply share one 90-second budget.
                 using var handshakeTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-                await PortableBrokerProtocol.WriteAsync(pipe, 1, 0, memory, handshakeTimeout.Token).ConfigureAwait(false);
+                await PortableBrokerProtocol.WriteAsync(pipe, PortableBrokerProtocol.Hello, 0, hello, handshakeTimeout.Token).ConfigureAwait(false);
                 var ready = await PortableBrokerProtocol.ReadAsync(pipe, handshakeTimeout.Token).ConfigureAwait(false);
-                // The reply is 48 bytes: the echoed token, then the parent pid at 32, the identity
-                // length at 36, and zero at 44. FixedTimeEquals returns false on a length
+                // The reply is 48 bytes: the echoed token, then the parent pid at 32, the parent
+                // identity at 36, and zero at 44. FixedTimeEquals returns false on a length
                 // mismatch.
-                if (ready.Type != 2 || ready.RequestId != 0 || ready.Payload.Length != 48 ||
+                if (ready.Type != PortableBrokerProtocol.Ready || ready.RequestId != 0 || ready.Payload.Length != 48 ||
                     !CryptographicOperations.FixedTimeEquals(ready.Payload.AsSpan(0, 32), tokenBytes) ||
-                    BinaryPrimitives.ReadUInt32LittleEndian(ready.Payload.AsSpan(32)) != processId ||
-                    BinaryPrimitives.ReadInt64LittleEndian(ready.Payload.AsSpan(36)) != identityLength ||
+                    BinaryPrimitives.ReadUInt32LittleEndian(ready.Payload.AsSpan(32)) != parentProcessId ||
+                    BinaryPrimitives.ReadInt64LittleEndian(ready.Payload.AsSpan(36)) != parentIdentity ||
                     BinaryPrimitives.ReadUInt32LittleEndian(ready.Payload.AsSpan(44)) != 0)
                     return ExitHandshake;
             }
@@ -182,7 +182,7 @@ internal static class Program
                 return ExitHandshake;
             }
 
-            await using (var session = new BrokerSessionHost(pipe, appDirectory, engine, packageRoot, processId))
+            await using (var session = new BrokerSessionHost(pipe, appDirectory, enginePath, packageRoot, parentProcessId))
             {
                 await session.RunAsync().ConfigureAwait(false);
                 return ExitSuccess;
@@ -201,9 +201,9 @@ internal static class Program
     {
         // FileShare.Read keeps writers out while hashing. The length check rejects wrong-size
         // files before any hashing.
-        using var fileState = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        if (fileState.Length != expectedLength) throw new IOException("Length mismatch.");
-        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(fileState), Convert.FromHexString(expectedSha256))) throw new IOException("Hash mismatch.");
+        using var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length != expectedLength) throw new IOException("Length mismatch.");
+        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(stream), Convert.FromHexString(expectedSha256))) throw new IOException("Hash mismatch.");
     }
 
 }
