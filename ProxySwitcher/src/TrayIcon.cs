@@ -126,13 +126,13 @@ internal sealed class TrayIcon : IDisposable
     public static byte[] DecodeEmbeddedIconBytesForTest()
     {
         var uri = new Uri("/Assets/Brand/app.ico", UriKind.Relative);
-        var stream = Application.GetResourceStream(uri) ?? throw new InvalidOperationException("Не найден встроенный значок ProxySwitcher.");
+        var resource = Application.GetResourceStream(uri) ?? throw new InvalidOperationException("Не найден встроенный значок ProxySwitcher.");
 
         byte[] bytes;
-        using (stream.Stream)
+        using (resource.Stream)
         using (var ms = new MemoryStream())
         {
-            stream.Stream.CopyTo(ms);
+            resource.Stream.CopyTo(ms);
             bytes = ms.ToArray();
         }
 
@@ -149,13 +149,13 @@ internal sealed class TrayIcon : IDisposable
     private static nint LoadEmbeddedIcon()
     {
         var uri = new Uri("/Assets/Brand/app.ico", UriKind.Relative);
-        var stream = Application.GetResourceStream(uri) ?? throw new InvalidOperationException("Не найден встроенный значок ProxySwitcher.");
+        var resource = Application.GetResourceStream(uri) ?? throw new InvalidOperationException("Не найден встроенный значок ProxySwitcher.");
 
         byte[] bytes;
-        using (stream.Stream)
+        using (resource.Stream)
         using (var ms = new MemoryStream())
         {
-            stream.Stream.CopyTo(ms);
+            resource.Stream.CopyTo(ms);
             bytes = ms.ToArray();
         }
 
@@ -187,9 +187,9 @@ internal sealed class TrayIcon : IDisposable
         int bestScore = int.MaxValue;
         for (int i = 0; i < count; i++)
         {
-            int dir = 6 + (i * 16);
+            int entryOffset = 6 + (i * 16);
             // A width byte of 0 means 256 pixels.
-            int width = bytes[dir] == 0 ? 256 : bytes[dir];
+            int width = bytes[entryOffset] == 0 ? 256 : bytes[entryOffset];
             // Prefers the smallest image at or above the target size. Smaller images get a 1000
             // penalty so any larger image beats them. For a target of 20 and widths 16, 32, 48,
             // the scores are 1004, 12 and 28, so 32 is chosen. Ties keep the earlier entry.
