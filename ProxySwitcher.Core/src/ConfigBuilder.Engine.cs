@@ -12,7 +12,7 @@ public static partial class ConfigBuilder
     private const string DnsTag = "local";
     /// <summary>Telegram Desktop's executable, matched when no Telegram path is set.</summary>
     private const string TelegramExecutable = "Telegram.exe";
-    /// <summary>The window's own executable (AssemblyName of 002).</summary>
+    /// <summary>The window's own executable (the ProxySwitcher project's AssemblyName).</summary>
     private const string AppExecutable = "ProxySwitcher.exe";
 
     /// <summary>The sing-box configuration of a session; <paramref name="clashSecret"/> guards clash_api on <paramref name="clashAddress"/>.</summary>
