@@ -91,9 +91,9 @@ public partial class MainWindow : Window
 
     private void OnCloseBehaviorChanged(object sender, SelectionChangedEventArgs e)
     {
-        // _loadingTheme marks index changes made by code. Indexes 0..2 map onto
+        // _loadingPreferences marks index changes made by code. Indexes 0..2 map onto
         // WindowCloseBehavior by position.
-        if (_loadingTheme || CloseBehaviorInput is null || CloseBehaviorInput.SelectedIndex is < 0 or > 2)
+        if (_loadingPreferences || CloseBehaviorInput is null || CloseBehaviorInput.SelectedIndex is < 0 or > 2)
             return;
         TrySetCloseBehavior((WindowCloseBehavior)CloseBehaviorInput.SelectedIndex);
     }
@@ -111,16 +111,16 @@ public partial class MainWindow : Window
             // previous value.
             _closeBehavior = value;
             // The guard stops this programmatic selection from re-entering OnCloseBehaviorChanged.
-            _loadingTheme = true;
+            _loadingPreferences = true;
             CloseBehaviorInput.SelectedIndex = (int)value;
-            _loadingTheme = false;
+            _loadingPreferences = false;
             return true;
         }
         catch (Exception exception)
         {
-            _loadingTheme = true;
+            _loadingPreferences = true;
             CloseBehaviorInput.SelectedIndex = (int)previous;
-            _loadingTheme = false;
+            _loadingPreferences = false;
             Diagnostics?.Exception("ui.save_tray_preference", exception);
             StatusText.Text = "Не удалось сохранить поведение окна. Настройка не изменена; проверьте доступ к папке профиля Windows.";
             return false;
@@ -157,11 +157,11 @@ public partial class MainWindow : Window
         // Picking the already active profile does nothing, which also absorbs echoes from
         // SyncHomeProfiles.
         if (_syncingHome || _loadingProfile || HomeProfileInput.SelectedItem is not ProfileChoice selected || selected.Id == _profile?.Id) return;
-        var profiles = ((System.Collections.IEnumerable)ProfileInput.ItemsSource!).Cast<ProxyProfile>().ToList();
+        var profiles = ProfileInput.ItemsSource!.Cast<ProxyProfile>().ToList();
         ProfileInput.SelectedItem = profiles.FirstOrDefault(x => x.Id == selected.Id);
         // The list is rebuilt around _profile rather than the clicked item, so if the switch did
         // not take effect, the home picker returns to the active profile.
-        SyncHomeProfiles(((System.Collections.IEnumerable)ProfileInput.ItemsSource!).Cast<ProxyProfile>().ToList(), _profile?.Id ?? Guid.Empty);
+        SyncHomeProfiles(ProfileInput.ItemsSource!.Cast<ProxyProfile>().ToList(), _profile?.Id ?? Guid.Empty);
     }
 
     private void InitializeCountryPicker()
@@ -223,8 +223,8 @@ public partial class MainWindow : Window
         try
         {
             CountryInput.Text = country.RussianName;
-            if (CountryInput.Template.FindName("PART_EditableTextBox", CountryInput) is System.Windows.Controls.TextBox text)
-                text.Text = country.RussianName;
+            if (CountryInput.Template.FindName("PART_EditableTextBox", CountryInput) is System.Windows.Controls.TextBox textBox)
+                textBox.Text = country.RussianName;
         }
         finally { _editingCountry = false; }
     }
@@ -426,9 +426,9 @@ public partial class MainWindow : Window
                 ProxyMapBadgeText.Text = proxyCountry.RussianName;
                 // Badges whose points lie within 55 horizontally and 28 vertically would overlap,
                 // so the proxy badge goes above its point, clamped to y 4.
-                var proxyBadgeTop = clientPoint is { } clientBadge
-                    && Math.Abs(clientBadge.X - proxy.X) < 55
-                    && Math.Abs(clientBadge.Y - proxy.Y) < 28
+                var proxyBadgeTop = clientPoint is { } clientPosition
+                    && Math.Abs(clientPosition.X - proxy.X) < 55
+                    && Math.Abs(clientPosition.Y - proxy.Y) < 28
                     ? Math.Max(4, proxy.Y - 26)
                     : proxy.Y > 180 ? proxy.Y - 26 : proxy.Y + 9;
                 Canvas.SetLeft(ProxyMapBadge, Math.Clamp(proxy.X - 24, 4, 380));
@@ -452,17 +452,17 @@ public partial class MainWindow : Window
             // proxy (400, 90) give distance 300 and a lift of 56, so the control point is (250,
             // 24).
             var distance = Math.Abs(proxyRoute.X - clientRoute.X);
-            var midpoint = new Point((clientRoute.X + proxyRoute.X) / 2,
+            var controlPoint = new Point((clientRoute.X + proxyRoute.X) / 2,
                 Math.Max(6, Math.Min(clientRoute.Y, proxyRoute.Y) - Math.Min(56, distance / 3 + 14)));
             var geometry = new PathGeometry([
-                new PathFigure(clientRoute, [new QuadraticBezierSegment(midpoint, proxyRoute, true)], false)
+                new PathFigure(clientRoute, [new QuadraticBezierSegment(controlPoint, proxyRoute, true)], false)
             ]);
             // Both paths share this one geometry, and freezing it makes it read-only.
             geometry.Freeze();
             RouteMapPath.Data = geometry;
             RouteMapGlowPath.Data = geometry;
             _routeStartPoint = clientRoute;
-            _routeControlPoint = midpoint;
+            _routeControlPoint = controlPoint;
             _routeEndPoint = proxyRoute;
         }
         RouteMapText.Text = clientPoint is not null && proxyPoint is not null

@@ -522,8 +522,8 @@ public partial class MainWindow
 
             // The method returns true even when saving fails, because the text boxes have already
             // changed as a draft.
-            var removed = TryPersistLibraryAutoSave();
-            StatusText.Text = removed
+            var persisted = TryPersistLibraryAutoSave();
+            StatusText.Text = persisted
                 ? $"«{spec.DisplayName}» убрано из набора правил."
                 : $"«{spec.DisplayName}» убрано из черновика набора.";
             return true;

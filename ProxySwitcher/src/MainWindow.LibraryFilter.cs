@@ -95,10 +95,9 @@ public partial class MainWindow
 
         foreach (var entry in _processLibraryCards.Values)
         {
-            var preset = entry.Preset;
             // Ids not listed here fall into "messengers", so a new browser or game preset needs an
             // entry.
-            var category = preset.Id switch
+            var category = entry.Preset.Id switch
             {
                 "Chrome" => "browsers",
                 "Firefox" => "browsers",

@@ -290,9 +290,9 @@ public partial class MainWindow
         }
     }
 
-    private void ProfileOperationFailed(string stage, Exception error)
+    private void ProfileOperationFailed(string code, Exception error)
     {
-        Diagnostics?.Exception(stage, error);
+        Diagnostics?.Exception(code, error);
         StatusText.Text = error is UserVisibleException ? error.Message : "Не удалось выполнить действие с профилем. Проверьте доступ к файлам и формат профиля.";
     }
 
@@ -379,7 +379,7 @@ public partial class MainWindow
         var filtered = FilterConnections(snapshot, RouteFilterInput.SelectedIndex, ActiveOnlyInput.IsChecked == true, query).ToList();
         // Known route codes get labels; any other code is shown as is.
         var rows = filtered
-            .Select(x => new LiveRow(x.Process, x.Target, x.Route switch { "nl" => "● Прокси", "direct" => "○ Напрямую", "reject" => "■ Блокировка", _ => x.Route }, x.State, x.StartedUtc.ToLocalTime().ToString("HH:mm:ss"), FormatBytes(x.SentBytes), FormatBytes(x.ReceivedBytes), x.Detail))
+            .Select(x => new LiveRow(x.Process, x.Target, x.Route switch { ConfigBuilder.ProxyTag => "● Прокси", ConfigBuilder.DirectTag => "○ Напрямую", "reject" => "■ Блокировка", _ => x.Route }, x.State, x.StartedUtc.ToLocalTime().ToString("HH:mm:ss"), FormatBytes(x.SentBytes), FormatBytes(x.ReceivedBytes), x.Detail))
             .ToList();
         int selected = ConnectionsGrid.SelectedIndex;
         ConnectionsGrid.ItemsSource = rows;
@@ -469,7 +469,7 @@ public partial class MainWindow
         BuildWorldMapDotMatrix();
         _heroAnimTimer.Tick += OnHeroAnimationTick;
         // Re-syncs on visibility change so a hidden window stops animating.
-        base.IsVisibleChanged += (_, _) => SyncHeroAnimationLoop();
+        IsVisibleChanged += (_, _) => SyncHeroAnimationLoop();
         Closed += (_, _) => _heroAnimTimer.Stop();
     }
 

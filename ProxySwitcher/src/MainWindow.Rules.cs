@@ -33,8 +33,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var updated = _profiles.SetProfileRules(_profile.Id, _rule.Id);
-            _profile = updated;
+            _profile = _profiles.SetProfileRules(_profile.Id, _rule.Id);
             AssignedRulesText.Text = "Набор правил: " + _rule.Name;
             RulesSaveText.Text = "Набор связан с текущим прокси. Подключение не запускалось.";
             StatusText.Text = "Связь прокси и набора правил сохранена.";
@@ -55,22 +54,22 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Route 1 keeps only "nl" rows, route 2 keeps only "direct" rows, and any other value keeps
+    /// Route filter 1 keeps only proxied rows, route filter 2 keeps only direct rows, and any other value keeps
     /// all rows. An empty search matches every row. The search text is looked for in process,
     /// target, route and state together, ignoring case.
     /// </summary>
     private static IEnumerable<ConnectionSnapshot> FilterConnections(
         IReadOnlyList<ConnectionSnapshot> rows,
-        int route,
+        int routeFilterIndex,
         bool activeOnly,
         string search)
     {
         return rows
             .Where(x => !activeOnly || !x.ClosedUtc.HasValue)
-            .Where(x => route switch
+            .Where(x => routeFilterIndex switch
             {
-                1 => x.Route == "nl",
-                2 => x.Route == "direct",
+                1 => x.Route == ConfigBuilder.ProxyTag,
+                2 => x.Route == ConfigBuilder.DirectTag,
                 _ => true
             })
             .Where(x => search.Length == 0 ||

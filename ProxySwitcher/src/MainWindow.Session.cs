@@ -34,7 +34,7 @@ public partial class MainWindow:Window
   InitializeHeroVisuals();
   SizeChanged+=(_,_)=>UpdateHomeLayout();
   if(layoutCheck||isolatedStop is not null)ApplyTheme(false);
-  else InitializeTheme();
+  else InitializePreferences();
   UpdateHomeLayout();
   Title = "ProxySwitcher";LogLocationText.Text=Diagnostics?.IsAvailable==true?"Журналы: " + Path.GetDirectoryName(Diagnostics.CurrentFilePath):"Журнал недоступен: проверьте доступ к папке профиля Windows.";
   // Layout checks and isolated stops end here, so they get no session, timers, tray or power
@@ -61,8 +61,8 @@ public partial class MainWindow:Window
  private void RefreshControls()
  {var edit=CanEditProfile();SettingsPanel.IsEnabled=edit;RulesPanel.IsEnabled=edit;if(ExportBackupButton is not null)ExportBackupButton.IsEnabled=edit;if(ImportBackupButton is not null)ImportBackupButton.IsEnabled=edit;RefreshLibrary();CheckButton.IsEnabled=edit;UpdateDashboard();UpdateGlobalStatusIndicators();RefreshRuleVisuals();HomeProfileInput.IsEnabled=edit;ProxyAllPcInput.IsEnabled=edit;SuppressIpv6DnsInput.IsEnabled=edit;RefreshRoutingMode();RefreshExitIp();RefreshUpdateControls();}
  /// <summary>
- /// ArgumentException covers bad host, port, protocol or rules. Any other failure gets the generic
- /// message.
+ /// ArgumentException covers a bad host, port or protocol; TryReadRuleInputs reports its own rule errors.
+ /// Any other failure gets the generic message.
  /// </summary>
  private bool TryReadSettings(out AppSettings settings)
  {settings=new AppSettings();try{settings.ProxyProtocol=ReadProtocol();settings.ProxyUseTls=ProxyTlsInput.IsChecked==true;ProxyProtocolRules.Validate(settings.ProxyProtocol,settings.ProxyUseTls);settings.ProxyHost=ConfigBuilder.ValidateProxyHost(ProxyHostInput.Text.Trim());if(!int.TryParse(ProxyPortInput.Text,out var port)||port<1||port>65535)throw new ArgumentException("Порт должен быть от 1 до 65535.");settings.ProxyPort=port;settings.RouteViaVpn=RouteViaVpnInput.IsChecked==true;if(!TryReadRuleInputs(out var rules,false))return false;settings.TelegramEnabled=rules.TelegramEnabled;settings.TelegramPath=rules.TelegramPath;settings.ProxyApplications=rules.ProxyApplications;settings.Domains=rules.Domains;settings.ProxyAllPc=_proxyAllPc;settings.SuppressIpv6Dns=_suppressIpv6Dns;return true;}catch(ArgumentException){StatusText.Text="Проверьте сервер и порт, список сайтов и приложений. Сайты: домен или HTTP(S)-URL. Приложения: имя .exe или полный путь без параметров и масок.";return false;}catch{StatusText.Text="Не удалось прочитать настройки. Проверьте путь Telegram и список сайтов.";return false;}}

@@ -27,9 +27,9 @@ public partial class MainWindow : Window
     private void InitializeSystem()
     {
         SystemVersionText.Text = "Версия 1.0.2";
-        _loadingTheme = true;
+        _loadingPreferences = true;
         CloseBehaviorInput.SelectedIndex = 0;
-        _loadingTheme = false;
+        _loadingPreferences = false;
         _loadingAutoStart = true;
         // Null leaves the checkbox indeterminate until the first query. OnAutoStartChanged ignores
         // indeterminate values, and _loadingAutoStart suppresses it during this assignment as
@@ -61,9 +61,9 @@ public partial class MainWindow : Window
             _ = RefreshLegacyInstallCardAsync();
         }
     }
-    private void InitializeTheme()
+    private void InitializePreferences()
     {
-        _loadingTheme = true;
+        _loadingPreferences = true;
         try
         {
             _preferences ??= new UiPreferencesStore();
@@ -76,14 +76,14 @@ public partial class MainWindow : Window
         }
         finally
         {
-            _loadingTheme = false;
+            _loadingPreferences = false;
         }
     }
     private void OnStartMinimizedChanged(object sender, RoutedEventArgs e)
     {
         // Nothing is persisted while loading, during a layout check, or when _isolatedStop is set
         // and no store was created.
-        if (StartMinimizedInput is null || _loadingTheme || _layoutCheck || (_isolatedStop is not null && _preferences is null)) return;
+        if (StartMinimizedInput is null || _loadingPreferences || _layoutCheck || (_isolatedStop is not null && _preferences is null)) return;
         bool enabled = StartMinimizedInput.IsChecked == true;
         try
         {
@@ -92,11 +92,11 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             Diagnostics?.Exception("ui.save_start_minimized", ex);
-            // The revert runs under _loadingTheme so the reverted checkbox does not re-enter this
+            // The revert runs under _loadingPreferences so the reverted checkbox does not re-enter this
             // handler and attempt another save.
-            _loadingTheme = true;
+            _loadingPreferences = true;
             try { StartMinimizedInput.IsChecked = !enabled; }
-            finally { _loadingTheme = false; }
+            finally { _loadingPreferences = false; }
             StatusText.Text = "Не удалось сохранить настройку сворачивания при запуске.";
         }
     }
@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         // The theme is applied even while loading or after a failed save; only persistence is
         // skipped.
         ApplyTheme(isDark);
-        if (_loadingTheme || _layoutCheck || (_isolatedStop is not null && _preferences is null)) return;
+        if (_loadingPreferences || _layoutCheck || (_isolatedStop is not null && _preferences is null)) return;
         try
         {
             (_preferences ??= new UiPreferencesStore()).SaveDarkTheme(isDark);
@@ -469,7 +469,7 @@ public partial class MainWindow : Window
         var editor = new TelegramRuleEditor(_telegramEnabled, _telegramPath) { Owner = this };
         // BeginInvoke after Loaded queues the callback to run once the dialog has finished loading
         // inside ShowDialog.
-        if (_isolatedTelegramEditor is not null) editor.Loaded += (_, _) => editor.Dispatcher.BeginInvoke(new Action(() => _isolatedTelegramEditor(editor)));
+        if (_isolatedTelegramEditor is not null) editor.Loaded += (_, _) => editor.Dispatcher.BeginInvoke(() => _isolatedTelegramEditor(editor));
         if (editor.ShowDialog() != true) return;
         UpdateTelegramDraft(editor.TelegramEnabled, editor.TelegramPath);
         RefreshLibrary();
@@ -628,12 +628,12 @@ public partial class MainWindow : Window
         out Geometry strokeGeometry, out Geometry fillGeometry)
     {
         const double bottomPad = 2;
-        const double topPad = 4;
+        const double verticalPad = 4;
         int n = values.Length;
         // With n-1 steps, the first point lands at x=0 and the last at x=width.
         double stepX = width / (n - 1);
         // For height 100, a zero value sits at y=98 and a full-scale value at y=2.
-        double valueHeight = Math.Max(4, height - topPad);
+        double valueHeight = Math.Max(4, height - verticalPad);
         var points = new Point[n];
         for (int i = 0; i < n; i++)
         {
@@ -690,8 +690,8 @@ public partial class MainWindow : Window
             long up = g.Sum(r => Math.Max(0, r.SentBytes));
             int active = g.Count(r => !r.ClosedUtc.HasValue);
             int total = g.Count();
-            bool anyProxy = g.Any(r => r.Route == "nl");
-            bool anyDirect = g.Any(r => r.Route == "direct");
+            bool anyProxy = g.Any(r => r.Route == ConfigBuilder.ProxyTag);
+            bool anyDirect = g.Any(r => r.Route == ConfigBuilder.DirectTag);
             // A group with both routes gets the mixed label. Rows with neither route value give
             // the undetermined label.
             string route = anyProxy && anyDirect ? "Прокси + Напрямую"

@@ -60,7 +60,7 @@ public partial class MainWindow
     private bool _worldDotsInitialized;
     private bool _syncingLibrary;
     private bool _syncingGuardChecks;
-    private bool _loadingTheme;
+    private bool _loadingPreferences;
     private string _libraryCategory;
     private ProxySwitcher.Core.UiPreferencesStore _preferences;
     private readonly HashSet<string> _guardedPresetsDraft = new();
@@ -206,8 +206,8 @@ public partial class MainWindow
             // from this field.
             _suppressIpv6Dns = value;
             RefreshRoutingMode();
-            // No status message is shown while the theme is loading.
-            if (!_loadingTheme)
+            // No status message is shown while the preferences are loading.
+            if (!_loadingPreferences)
             {
                 StatusText.Text = value
                     ? "Включено подавление IPv6 DNS (AAAA) для выбранных правил. Применится при следующем подключении."
@@ -269,7 +269,7 @@ public partial class MainWindow
             // from this field.
             _proxyAllPc = value;
             RefreshRoutingMode();
-            if (!_loadingTheme)
+            if (!_loadingPreferences)
             {
                 StatusText.Text = value
                     ? "Выбрано проксирование всего ПК: IPv4 TCP в интернете. Локальная сеть напрямую, UDP блокируется, IPv6 вне приложения. Подключитесь вручную."
