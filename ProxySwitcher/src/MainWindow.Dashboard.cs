@@ -64,7 +64,7 @@ public partial class MainWindow
                 placeholder.SetResourceReference(Border.BackgroundProperty, "ButtonBrush");
                 stack.Children.Add(placeholder);
             }
-            var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            var textColumn = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
             nameRow.Children.Add(new TextBlock
             {
@@ -86,7 +86,7 @@ public partial class MainWindow
                 selected.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
                 nameRow.Children.Add(selected);
             }
-            text.Children.Add(nameRow);
+            textColumn.Children.Add(nameRow);
             // The country name is preferred, and the host is shown when the country code is not
             // found.
             var detail = string.IsNullOrWhiteSpace(entry.Host)
@@ -94,8 +94,8 @@ public partial class MainWindow
                 : $"{entry.Protocol.ToString().ToUpperInvariant()} · {country?.RussianName ?? entry.Host}";
             var detailBlock = new TextBlock { Text = detail, FontSize = 11.5 };
             detailBlock.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            text.Children.Add(detailBlock);
-            stack.Children.Add(text);
+            textColumn.Children.Add(detailBlock);
+            stack.Children.Add(textColumn);
             button.Content = stack;
             ProfileCardsPanel.Children.Add(button);
         }
@@ -335,7 +335,7 @@ public partial class MainWindow
         HeroStateText.Text = DescribeHeroState(_busy, running, _session?.GatewayState ?? "",
             _session?.PhaseName ?? "");
         var broker = CurrentPortableBroker;
-        var brokerFailure = PortableBrokerStatusText.FailurePriority(
+        var brokerFailure = PortableBrokerStatusText.FailureText(
             broker?.State ?? AppLifetimeBrokerState.Idle,
             broker?.HasBeenReady == true,
             BrokerSessionPhase, BrokerSessionError);

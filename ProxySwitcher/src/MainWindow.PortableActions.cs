@@ -81,12 +81,12 @@ public partial class MainWindow
         }
     }
 
-    // Download verification + user-space replacement are pre-exit steps; the
-    // live engine remains untouched until the UI transition is approved.
+    // Downloading, checking and staging the package happen before exit; the running release and
+    // engine stay untouched until the user approves the restart.
     private async Task InstallPortableUpdateAsync(IPortableUpdateMonitor monitor)
     {
-        var replacementRoot = PortableUpdateRoot();
-        if (replacementRoot is null || _updateAction)
+        var portableRoot = PortableUpdateRoot();
+        if (portableRoot is null || _updateAction)
             return;
         // Awaiting lets another call start meanwhile, so _updateAction and the preconditions are
         // checked again afterwards.
@@ -107,14 +107,13 @@ public partial class MainWindow
             // The version is captured before queuing. The notice is shown only if the same version
             // is still ready afterwards, so a newer version found during the download does not get
             // a notice meant for the old one.
-            var version = ((IUpdateMonitor)monitor).Observation.AvailableVersion;
-            // QueueAsync also waits on the owned build lock off-UI-thread, so
-            // concurrent primary/update-check/start calls queue FIFO instead
-            // of racing the replacement process for the same backup name.
-            if (await monitor.QueueAsync(new PortableUserUpdateTransaction(replacementRoot), preparation.Token)
+            var version = monitor.Observation.AvailableVersion;
+            // QueueAsync takes the monitor's queue lock and lets a running check finish first, so a
+            // second download waits its turn instead of racing for the pending folder.
+            if (await monitor.QueueAsync(new PortableUserUpdateTransaction(portableRoot), preparation.Token)
                 && !_closing && !_disposed
-                && ((IUpdateMonitor)monitor).Observation.Status == UpdateStatus.ReadyToInstall
-                && ((IUpdateMonitor)monitor).Observation.AvailableVersion == version)
+                && monitor.Observation.Status == UpdateStatus.ReadyToInstall
+                && monitor.Observation.AvailableVersion == version)
             {
                 _readyUpdateNoticeVersion = version;
                 _updateNotice = "Обновление готово. Нажмите «Перезапустить сейчас» (активный прокси отключится автоматически) или продолжите работу.";

@@ -33,8 +33,8 @@ public partial class MainWindow : Window
         /// Stays null until OpenStatusAsync succeeds. Arming then throws InvalidOperationException,
         /// while aborting and disposing do nothing.
         /// </summary>
-        private UpdateStatusSession? status;
-        private readonly PortableUserUpdateTransaction transaction;
+        private UpdateStatusSession? _status;
+        private readonly PortableUserUpdateTransaction _transaction;
 
         /// <summary>Creates a host bound to the portable root of the running application.</summary>
         public WindowStartupUpdateHost(MainWindow window, App app)
@@ -43,29 +43,29 @@ public partial class MainWindow : Window
             _app = app;
             // Requires a portable root. Without one, constructing the host throws, so this host
             // exists only for portable runs.
-            transaction = new(_app.PortableRoot ?? throw new InvalidOperationException());
+            _transaction = new(_app.PortableRoot ?? throw new InvalidOperationException());
         }
 
         /// <summary>Verifies and selects the pending folder on a worker thread.</summary>
-        public Task<QueuedUpdateInspection> InspectAsync(CancellationToken token) => Task.Run(() => transaction.InspectQueuedUpdateAsync(token), token);
+        public Task<QueuedUpdateInspection> InspectAsync(CancellationToken token) => Task.Run(() => _transaction.InspectQueuedUpdateAsync(token), token);
 
-        /// <summary>Validates the release source without publishing it.</summary>
-        public Task PrepareAsync(QueuedUpdateInspection offer, IProgress<ZipPreparationProgress> progress, CancellationToken token)
-            => Task.Run(() => transaction.PrepareQueuedReleaseAsync(offer, progress, token, true), token);
+        /// <summary>Re-checks every queued file against the signed release.json on a worker thread.</summary>
+        public Task PrepareAsync(QueuedUpdateInspection inspection, IProgress<ZipPreparationProgress> progress, CancellationToken token)
+            => Task.Run(() => _transaction.PrepareQueuedReleaseAsync(inspection, progress, token, true), token);
 
         /// <summary>Opens the update status session before touching components.</summary>
-        public async Task OpenStatusAsync(QueuedUpdateInspection offer, CancellationToken token) => status = await _app.OpenPortableUpdateStatusAsync(offer, token).ConfigureAwait(true);
+        public async Task OpenStatusAsync(QueuedUpdateInspection inspection, CancellationToken token) => _status = await _app.OpenPortableUpdateStatusAsync(inspection, token).ConfigureAwait(true);
 
         /// <summary>Performs the update claim away from the GUI message loop.</summary>
-        public Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection offer, bool explicitRetry, CancellationToken token)
-         => Task.Run(() => transaction.ClaimStartupUpdateAsync(offer, explicitRetry, token), token);
+        public Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection inspection, bool explicitRetry, CancellationToken token)
+         => Task.Run(() => _transaction.ClaimStartupUpdateAsync(inspection, explicitRetry, token), token);
 
         /// <summary>Stops the privileged broker before the update is applied.</summary>
         public Task<bool> StopComponentAsync(CancellationToken token) => _app.PrepareBrokerForUpdateAsync(token);
 
         /// <summary>Arms the opened status session for the given update attempt.</summary>
         public Task ArmStatusAsync(StartupUpdateAttempt attempt, CancellationToken token)
-         => status?.ArmAsync(_app.PortableRoot, attempt, token)
+         => _status?.ArmAsync(_app.PortableRoot, attempt, token)
              ?? throw new InvalidOperationException();
         /// <summary>Requests the portable update unless the window is closing.</summary>
         public Task HandoffAsync(CancellationToken token)
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             return _app.RequestPortableUpdateAsync(token);
         }
         /// <summary>Aborts the status session if one was opened.</summary>
-        public Task AbortStatusAsync(CancellationToken token) => status?.AbortAsync(token) ?? Task.CompletedTask;
+        public Task AbortStatusAsync(CancellationToken token) => _status?.AbortAsync(token) ?? Task.CompletedTask;
 
         /// <summary>Routes state changes to the active WPF window.</summary>
         public void Observe(StartupUpdateState state)
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             _window.Close();
         }
         /// <summary>Releases the status session if one was opened.</summary>
-        public void Dispose() => status?.Dispose();
+        public void Dispose() => _status?.Dispose();
     }
 
     /// <summary>Appends rule lines after the existing text, dropping its trailing whitespace.</summary>

@@ -174,8 +174,8 @@ public partial class MainWindow : Window
         };
         panel.Children.Add(srcLink);
         Loaded += OnStartUpdates;
-        // Closing stops the monitor, signals any in-flight download to cancel and releases the
-        // package being installed.
+        // Once the window has closed, the monitor is disposed, any in-flight download is signalled
+        // to cancel and the package being installed is released.
         Closed += (_, _) =>
         {
             (_updates as IDisposable)?.Dispose();
@@ -340,8 +340,7 @@ public partial class MainWindow : Window
                 return;
         }
 
-        IUpdateMonitor? monitor = _updates;
-        if (monitor is IPortableUpdateMonitor portable)
+        if (_updates is IPortableUpdateMonitor portable)
         {
             // The package is downloaded only if it is not already staged. The restart happens only
             // if the staged version is still the one the user accepted.
@@ -468,8 +467,7 @@ public partial class MainWindow : Window
     private void OnShowWhatsNew(object? sender, RoutedEventArgs e)
     {
         if (_closing || _disposed) return;
-        Version? current = typeof(App).Assembly.GetName().Version;
-        Version installed = current ?? AppVersionInfo.CurrentChannelVersion;
+        Version installed = typeof(App).Assembly.GetName().Version ?? AppVersionInfo.CurrentChannelVersion;
         Version? available = _updates?.Observation.AvailableVersion;
         new WhatsNewDialog(
             installed,
