@@ -274,8 +274,7 @@ public sealed class AppLifetimePortableEngineBroker : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            var phase = _phase ?? PhaseConnect;
-            return Fail(phase, await ExitCodeAsync(process).ConfigureAwait(false), ex);
+            return Fail(_phase ?? PhaseConnect, await ExitCodeAsync(process).ConfigureAwait(false), ex);
         }
         _hasBeenReady = true;
         SetState(AppLifetimeBrokerState.Ready, PhaseSession, null);

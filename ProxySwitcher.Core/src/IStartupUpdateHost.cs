@@ -3,9 +3,9 @@ namespace ProxySwitcher.Core;
 public interface IStartupUpdateHost
 {
     Task<QueuedUpdateInspection> InspectAsync(CancellationToken token);
-    Task PrepareAsync(QueuedUpdateInspection offer, IProgress<ZipPreparationProgress> progress, CancellationToken token);
-    Task OpenStatusAsync(QueuedUpdateInspection offer, CancellationToken token);
-    Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection offer, bool explicitRetry, CancellationToken token);
+    Task PrepareAsync(QueuedUpdateInspection inspection, IProgress<ZipPreparationProgress> progress, CancellationToken token);
+    Task OpenStatusAsync(QueuedUpdateInspection inspection, CancellationToken token);
+    Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection inspection, bool explicitRetry, CancellationToken token);
     Task<bool> StopComponentAsync(CancellationToken token);
     Task ArmStatusAsync(StartupUpdateAttempt attempt, CancellationToken token);
     Task HandoffAsync(CancellationToken token);

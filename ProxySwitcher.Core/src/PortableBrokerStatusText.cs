@@ -6,11 +6,11 @@ public static class PortableBrokerStatusText
     /// <summary>The failure text for the broker's state, or null when nothing failed. <paramref name="phase"/> is the
     /// step the broker session reached (<see cref="AppLifetimePortableEngineBroker.SessionPhase"/>) and
     /// <paramref name="error"/> the broker's exit code once it ended.</summary>
-    public static string? FailurePriority(AppLifetimeBrokerState state, bool hasBeenReady, string? phase, int? error)
+    public static string? FailureText(AppLifetimeBrokerState state, bool hasBeenReady, string? phase, int? error)
     {
         if (state != AppLifetimeBrokerState.Failed)
             return null;
-        // The broker's own exit codes name the check that stopped it (001 Program.cs).
+        // The broker's own exit codes name the check that stopped it (ProxySwitcher.Broker/src/Program.cs).
         return error switch
         {
             64 => "Сетевой компонент запущен с неверными параметрами. Перезапустите приложение.",

@@ -121,7 +121,7 @@ public class BrokerTests
     public void StatusText_NamesTheFailure_AndStaysQuietOtherwise()
     {
         foreach (var state in Enum.GetValues<AppLifetimeBrokerState>().Where(s => s != AppLifetimeBrokerState.Failed))
-            Assert.Null(PortableBrokerStatusText.FailurePriority(state, true, AppLifetimePortableEngineBroker.PhaseShutdown, 0));
+            Assert.Null(PortableBrokerStatusText.FailureText(state, true, AppLifetimePortableEngineBroker.PhaseShutdown, 0));
         // The broker's exit code names the check that stopped it, even after it was ready; without one, the step it reached.
         var cases = new (bool Ready, string Phase, int? Exit, string Text)[]
         {
@@ -131,7 +131,7 @@ public class BrokerTests
             (false, AppLifetimePortableEngineBroker.PhaseHandshake, null, "проверку подлинности"), (false, "connect", null, "не запустился"),
         };
         foreach (var c in cases)
-            Assert.Contains(c.Text, PortableBrokerStatusText.FailurePriority(AppLifetimeBrokerState.Failed, c.Ready, c.Phase, c.Exit));
+            Assert.Contains(c.Text, PortableBrokerStatusText.FailureText(AppLifetimeBrokerState.Failed, c.Ready, c.Phase, c.Exit));
     }
 
     private static async Task<PortableBrokerFrame> RequestAsync(Stream pipe, int type, string payload, int id)

@@ -173,9 +173,9 @@ public sealed class PortableUpdateTests : IDisposable
         public bool Stops { get; set; }
 
         public Task<QueuedUpdateInspection> InspectAsync(CancellationToken token) { Calls.Add("inspect"); return transaction.InspectQueuedUpdateAsync(token); }
-        public Task PrepareAsync(QueuedUpdateInspection offer, IProgress<ZipPreparationProgress> progress, CancellationToken token) { Calls.Add("prepare"); return transaction.PrepareQueuedReleaseAsync(offer, progress, token, true); }
-        public async Task OpenStatusAsync(QueuedUpdateInspection offer, CancellationToken token) { Calls.Add("open"); _status = await UpdateStatusSession.OpenAsync(root, offer, token); }
-        public Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection offer, bool explicitRetry, CancellationToken token) { Calls.Add("claim"); return transaction.ClaimStartupUpdateAsync(offer, explicitRetry, token); }
+        public Task PrepareAsync(QueuedUpdateInspection inspection, IProgress<ZipPreparationProgress> progress, CancellationToken token) { Calls.Add("prepare"); return transaction.PrepareQueuedReleaseAsync(inspection, progress, token, true); }
+        public async Task OpenStatusAsync(QueuedUpdateInspection inspection, CancellationToken token) { Calls.Add("open"); _status = await UpdateStatusSession.OpenAsync(root, inspection, token); }
+        public Task<StartupUpdateClaim> ClaimAsync(QueuedUpdateInspection inspection, bool explicitRetry, CancellationToken token) { Calls.Add("claim"); return transaction.ClaimStartupUpdateAsync(inspection, explicitRetry, token); }
         public Task<bool> StopComponentAsync(CancellationToken token) { Calls.Add("stop"); return Task.FromResult(Stops); }
         public Task ArmStatusAsync(StartupUpdateAttempt attempt, CancellationToken token) { Calls.Add("arm"); return _status!.ArmAsync(root, attempt, token); }
         public Task HandoffAsync(CancellationToken token) { Calls.Add("handoff"); return transaction.RequestHandoffAsync(token); }
