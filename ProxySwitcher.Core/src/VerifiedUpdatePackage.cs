@@ -8,22 +8,22 @@ namespace ProxySwitcher.Core;
 /// </summary>
 public sealed class VerifiedUpdatePackage : IDisposable
 {
-    private readonly FileStream _lock;
+    private readonly FileStream _lockedFile;
 
     internal VerifiedUpdatePackage(FileStream lockedFile, Version version)
     {
-        _lock = lockedFile;
+        _lockedFile = lockedFile;
         Version = version;
     }
 
-    internal string Path => _lock.Name;
+    internal string Path => _lockedFile.Name;
     internal Version Version { get; }
 
     /// <summary>Starts the installer with <c>/waitpid &lt;pid&gt;</c> so it waits for this process to exit; false when it could not start.</summary>
     public bool LaunchInstallerForCurrentProcess()
     {
         // A disposed package is no longer locked, so what would start is no longer the checked file.
-        if (!_lock.CanRead) return false;
+        if (!_lockedFile.CanRead) return false;
         try
         {
             // Shell execution lets Windows raise the installer's elevation prompt.
@@ -36,5 +36,5 @@ public sealed class VerifiedUpdatePackage : IDisposable
         }
     }
 
-    public void Dispose() => _lock.Dispose();
+    public void Dispose() => _lockedFile.Dispose();
 }

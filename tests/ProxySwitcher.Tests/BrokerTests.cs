@@ -46,7 +46,7 @@ public class BrokerTests
             {
                 var gui = AppLifetimePortableEngineBroker.CompleteHandshakeAsync(server, token, Environment.ProcessId,
                     parentIdentity, 1, null, default);
-                // The hello exactly as the broker (001 Program.cs) builds it.
+                // The hello exactly as the broker (ProxySwitcher.Broker/src/Program.cs) builds it.
                 var hello = new byte[96];
                 BinaryPrimitives.WriteUInt32LittleEndian(hello, 4242);
                 BinaryPrimitives.WriteInt64LittleEndian(hello.AsSpan(4), 133_000_000_000_000_001);

@@ -29,9 +29,9 @@ public class EngineConfigTests
         Assert.Equal("direct", (string?)config["route"]!["final"]);
         Assert.True((bool)config["inbounds"]![0]!["auto_route"]!);
 
-        var nl = config["outbounds"]!.AsArray().Single(o => (string?)o!["tag"] == "nl")!;
+        var proxyOutbound = config["outbounds"]!.AsArray().Single(o => (string?)o!["tag"] == "nl")!;
         Assert.Equal(("http", "proxy.test", 8443, "user", "pass", true),
-            ((string?)nl["type"], (string?)nl["server"], (int)nl["server_port"]!, (string?)nl["username"], (string?)nl["password"], (bool)nl["tls"]!["enabled"]!));
+            ((string?)proxyOutbound["type"], (string?)proxyOutbound["server"], (int)proxyOutbound["server_port"]!, (string?)proxyOutbound["username"], (string?)proxyOutbound["password"], (bool)proxyOutbound["tls"]!["enabled"]!));
         Assert.Equal("{\"external_controller\":\"127.0.0.1:9090\",\"secret\":\"secret\"}", config["experimental"]!["clash_api"]!.ToJsonString());
         Assert.Empty(config["dns"]!["rules"]!.AsArray()); // no AAAA suppression unless asked for
 
